@@ -320,7 +320,7 @@ namespace VeltaDex.Image
                
                 layer.TestPrint = testPrint;
                 layerList.Add(layer);
-                currentOffset += layer.ImageSizeBytes;
+                currentOffset += (long)layer.ImageSizeBytes;
 
                 fs.Seek(currentOffset, SeekOrigin.Begin);
             }

@@ -150,7 +150,7 @@ namespace VeltaDex.Head
 
         public virtual void MakeHeadLoads([MarshalAs(UnmanagedType.U1)] bool reverse)
         {
-            MakeHeadLoads(reverse, 1, 1);
+            MakeHeadLoads(reverse, 1, 0);
         }
 
         public virtual void MakeHeadLoads()

@@ -69,6 +69,11 @@ namespace VeltaDex.Head
             return maxPixelCount;
         }
 
+        public static bool IsArrayBlank(byte[] data)
+        {
+            return Array.TrueForAll(data, b => b == 0);
+        }
+
         public static double DegreesToRadians(double degrees)
         {
             return degrees * (Math.PI / 180.0);

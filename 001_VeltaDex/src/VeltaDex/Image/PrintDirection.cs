@@ -1,0 +1,8 @@
+namespace VeltaDex.Image
+{
+    public enum PrintDirection
+    {
+        Unidirectional,
+        Bidirectional
+    }
+}

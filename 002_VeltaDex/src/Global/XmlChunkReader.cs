@@ -49,6 +49,9 @@ namespace VeltaDex.Global
     }
     public override void Close()
     {
+      // An unread chunk is read into first, since Skip does nothing before the first Read.
+      if (this.state == State.Idle)
+        this.Read();
       while (this.state != State.Completed)
         this.Skip();
     }
@@ -153,9 +156,10 @@ namespace VeltaDex.Global
           }
 
         case State.OnAttribute:
-          // Reading from an attribute goes straight to the underlying reader without the depth
-          // check.
-          return this.BaseReader.Read();
+          // Reading from an attribute goes back to the element first, then on with the end check.
+          this.BaseReader.MoveToElement();
+          this.state = State.InProcess;
+          break;
 
         case State.Completed:
           return false;

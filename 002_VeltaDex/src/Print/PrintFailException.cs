@@ -3,8 +3,8 @@ using System;
 namespace VeltaDex.Print
 {
     /// <summary>
-    /// Failure raised for a print job. The message is kept in a separate field exposed through a
-    /// new Message member.
+    /// Failure raised for a print job. The message goes to the base class, so it shows through an
+    /// Exception reference too.
     /// </summary>
     public class PrintFailException : ApplicationException
     {
@@ -20,7 +20,7 @@ namespace VeltaDex.Print
 
 
         //----------------------------- Constructors -----------------------------
-        public PrintFailException(string message)
+        public PrintFailException(string message) : base(message)
         {
             this.message = message;
         }

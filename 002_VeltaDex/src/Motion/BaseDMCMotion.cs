@@ -241,9 +241,8 @@ namespace  VeltaDex.Motion
         /// <param name="value">The new value of the variable.</param>
         protected void SetVariable(string varName, double value)
         {
-            // The value is formatted with the current culture. On a culture whose decimal
-            // separator is a comma, 1.5 is sent as "1,5".
-            this.SendMessage(string.Format("{0}={1};", varName, value));
+            // The value is formatted with the invariant culture, so '.' is always the decimal point.
+            this.SendMessage(string.Format(CultureInfo.InvariantCulture, "{0}={1};", varName, value));
         }
 
         /// <summary>

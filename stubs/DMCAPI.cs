@@ -133,7 +133,7 @@ namespace Galil
                     string error = Evaluate(arg, out result);
                     if (error != null)
                         return error;
-                    reply.Append(' ').Append(result.ToString("0.0000", CultureInfo.InvariantCulture)).Append("\r\n");
+                    reply.Append(' ').Append(result.ToString("0.####", CultureInfo.InvariantCulture)).Append("\r\n");
                     return null;
                 case "BG":
                     foreach (char c in arg)

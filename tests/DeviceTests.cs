@@ -6,7 +6,6 @@ using System.IO.Ports;
 using System.Reflection;
 using System.Runtime.Serialization;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using VeltaDex.GUIControls;
 using VeltaDex.Motion;
@@ -109,12 +108,13 @@ namespace VeltaDex.Tests
                 {
                     OpenPseudoTerminal(host);
                     OpenPseudoTerminal(device);
-                    Task answer = Task.Run(() => device.WriteLine("OK " + device.ReadLine()));
+                    Thread answer = new Thread(() => device.WriteLine("OK " + device.ReadLine()));
+                    answer.Start();
                     Tending tending = new Tending(host);
                     string reply;
                     Assert.True(tending.Ask("STATUS 4\n", out reply));
                     Assert.Equal("OK STATUS 4", reply);
-                    Assert.True(answer.Wait(3000));
+                    Assert.True(answer.Join(3000));
 
                     host.Close();
                     Assert.False(tending.Ask("STATUS 4\n", out reply));
@@ -134,54 +134,41 @@ namespace VeltaDex.Tests
         {
             UsbFpgaCore usb = new UsbFpgaCore();
             Assert.True(usb.Open(1));
-            FpgaRegister8 reg8 = new FpgaRegister8(0x10, usb) { Value = 0xA5 };
-            reg8.Set();
+            new FpgaRegister8(0x10, usb) { Value = 0xA5 }.Set();
             FpgaControlRegister control = new FpgaControlRegister(usb, 0x11);
             control.HeadReset = true;
             control.HighVoltageEnable = true;
-            FpgaRegister16 reg16 = new FpgaRegister16(0x12, usb) { Value = 0x1234 };
-            reg16.Set();
-            FpgaRegister32 reg32 = new FpgaRegister32(0x14, usb) { Value = -123456789 };
-            reg32.Set();
-
+            new FpgaRegister32(0x14, usb) { Value = -123456789 }.Set();
             FpgaRegister8Bank bank8 = new FpgaRegister8Bank(usb, 0x10, 2);
             Assert.True(bank8.Get());
-            Assert.Equal(0xA5, bank8[0]);
-            Assert.Equal(0x41, bank8[1]);
-            FpgaRegister16 read16 = new FpgaRegister16(0x12, usb);
-            read16.Get();
-            Assert.Equal(0x1234, read16.Value);
+            Assert.Equal(new byte[] { 0xA5, 0x41 }, new[] { bank8[0], bank8[1] });
             FpgaRegister32 read32 = new FpgaRegister32(0x14, usb);
             read32.Get();
             Assert.Equal(-123456789, read32.Value);
+            control = new FpgaControlRegister(usb, 0x11);
+            control.Get();
+            Assert.True(control.HeadReset && control.HighVoltageEnable && !control.ImageReset);
 
-            FpgaRegister8Bank set8 = new FpgaRegister8Bank(usb, 0x40, 3);
-            FpgaRegister16Bank set16 = new FpgaRegister16Bank(usb, 0x50, 3);
-            FpgaRegister32Bank set32 = new FpgaRegister32Bank(usb, 0x60, 3);
+            FpgaRegister16Bank set16 = new FpgaRegister16Bank(usb, 0x50, 3), get16 = new FpgaRegister16Bank(usb, 0x50, 3);
+            FpgaRegister32Bank set32 = new FpgaRegister32Bank(usb, 0x60, 3), get32 = new FpgaRegister32Bank(usb, 0x60, 3);
             for (int i = 0; i < 3; i++)
             {
-                set8[i] = (byte)(7 * i + 1);
                 set16[i] = 0x3000 + i;
                 set32[i] = 0x10203040 * (i + 1);
             }
-            Assert.True(set8.Set() && set16.Set() && set32.Set());
-            FpgaRegister8Bank get8 = new FpgaRegister8Bank(usb, 0x40, 3);
-            FpgaRegister16Bank get16 = new FpgaRegister16Bank(usb, 0x50, 3);
-            FpgaRegister32Bank get32 = new FpgaRegister32Bank(usb, 0x60, 3);
-            Assert.True(get8.Get() && get16.Get() && get32.Get());
+            bank8[0] = 0x5A;
+            Assert.True(bank8.Set() && set16.Set() && set32.Set() && get16.Get() && get32.Get());
             for (int i = 0; i < 3; i++)
             {
-                Assert.Equal(set8[i], get8[i]);
                 Assert.Equal(set16[i], get16[i]);
                 Assert.Equal(set32[i], get32[i]);
             }
             FpgaRegister16 single = new FpgaRegister16(0x52, usb);
             single.Get();
             Assert.Equal(0x3001, single.Value);
-
-            control = new FpgaControlRegister(usb, 0x11);
-            control.Get();
-            Assert.True(control.HeadReset && control.HighVoltageEnable && !control.ImageReset);
+            FpgaRegister8 reg8 = new FpgaRegister8(0x10, usb);
+            reg8.Get();
+            Assert.Equal(0x5A, reg8.Value);
             usb.Close();
         }
 

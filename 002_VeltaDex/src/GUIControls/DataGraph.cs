@@ -573,6 +573,9 @@ namespace VeltaDex.GUIControls
                 for (int penIndex = 0; penIndex < pens.Count; penIndex++)
                 {
                     int index;
+                    // Before rollover sample x sits at index x; after it, the oldest sample sits
+                    // at indexToUpdate, as in the drawing code.
+                    int first = pens[penIndex].rollover ? pens[penIndex].indexToUpdate : 0;
                     double min = double.MaxValue;
                     double max = double.MinValue;
                     double mean, rms;
@@ -581,7 +584,7 @@ namespace VeltaDex.GUIControls
                     for (int i = 0; i < rmsLength; i++)
                     {
                         // The window starts at the clicked sample and wraps modulo capacity.
-                        index = pens[penIndex].indexToUpdate + x + i;
+                        index = first + x + i;
                         index %= capacity;
 
                         tmpSum += pens[penIndex].data[index];
@@ -594,12 +597,12 @@ namespace VeltaDex.GUIControls
                     tmpSum = 0;
                     for (int i = 0; i < rmsLength; i++)
                     {
-                        index = pens[penIndex].indexToUpdate + x + i;
+                        index = first + x + i;
                         index %= capacity;
 
                         tmpSum += (pens[penIndex].data[index] - mean) * (pens[penIndex].data[index] - mean);
                     }
-                    rms = Math.Sqrt(tmpSum);
+                    rms = Math.Sqrt(tmpSum / rmsLength);
                     pensListview.Items[penIndex].SubItems[4].Text = String.Format("{0}-{1}, Min: {2:0.000}, Max: {3:0.000}, Mean: {4:0.000}, RMS: {5:0.000}", x, x + rmsLength - 1, min, max, mean, rms);
                 }
             }

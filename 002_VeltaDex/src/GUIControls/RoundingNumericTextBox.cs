@@ -51,9 +51,9 @@ namespace VeltaDex.GUIControls
 						if(this.roundedValue > this.maximum)
 						{
 							// Example: maximum 2.345, two places: 2.345 rounds to 2.35, which is
-							// above maximum, so truncating 234.999... gives 2.34.
+							// above maximum, so the raw value is truncated to 2.34.
 							double power = Math.Pow(10, this.decimalPlaces);
-							this.roundedValue = Math.Truncate(this.roundedValue * power) / power;
+							this.roundedValue = Math.Truncate(this.numericValue * power) / power;
 						}
 					}
 					else
@@ -89,11 +89,10 @@ namespace VeltaDex.GUIControls
 				{
 					this.decimalPlaces = -1;
 				}
-				else if(value > 28)
+				else if(value > 15)
 				{
-					// Capped at 28 because Math.Round rejects more than 15 digits for doubles and
-					// 28 is the decimal limit.
-					this.decimalPlaces = 28;
+					// Capped at 15 because Math.Round rejects more than 15 digits for doubles.
+					this.decimalPlaces = 15;
 				}
 				else
 				{

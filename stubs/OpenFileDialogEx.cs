@@ -37,6 +37,9 @@ namespace VeltaDex.GUIControls
         {
             Form form = new Form();
             form.Text = "Open";
+            // Mono's labels draw no text that is taller than they are; at 8 points the text fits
+            // the 13-pixel labels that designers lay out for the Windows default font.
+            form.Font = new System.Drawing.Font(form.Font.FontFamily, 8f);
             form.ClientSize = new System.Drawing.Size(300 + this.Width, Math.Max(300, this.Height + 40));
 
             fileList = new ListBox();

@@ -161,6 +161,7 @@ namespace VeltaDex.Tests
                 graph.ParentForm.Close();
             });
         }
+
         // Writes a VELVOVO header with the project's writer at offset and returns the layer's size
         static long WriteLayer(string path, long offset, int passes)
         {
@@ -224,6 +225,9 @@ namespace VeltaDex.Tests
                 Assert.Equal("", Shown(dialog, "bppValue"));
                 Assert.Equal("", Shown(dialog, "layerValue"));
             });
+            File.Delete(single);
+            File.Delete(layered);
+            File.Delete(bad);
         }
 
         [Fact]

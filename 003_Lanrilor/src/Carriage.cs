@@ -296,7 +296,7 @@ if (map[m].Equals(tmpStr, StringComparison.CurrentCultureIgnoreCase))
                 }
             }
 
-            //If all loads are blank, put one in fire and make emptyPrintStart and emptyPrintEnd equal
+            //If all loads are blank, send one fire, in the middle of the swath
             if (emptyFireToBegin == fires)
             {
                 for (int headIndex = 0; headIndex < this.activeHeads.Count; headIndex++)
@@ -308,8 +308,8 @@ if (map[m].Equals(tmpStr, StringComparison.CurrentCultureIgnoreCase))
                     muxOutBuffer.Add(dummyHeader);
                     muxOutBuffer.Add(this.activeHeads[headIndex].Loads[0]);
                 }
-                emptyFireToBegin = fires / 2 - 1;
-                emptyFireToEnd = fires / 2;
+                emptyFireToBegin = (fires - 1) / 2;
+                emptyFireToEnd = fires - 1 - emptyFireToBegin;
             }
 
             // The counts were taken on reversed loads, so they are swapped to refer to the same

@@ -160,19 +160,17 @@ namespace Lanrilor
                 // transfer, ahead of every layer.
                 if (firstLayer)
                 {
-                    string user_settings = ConstructUserSettings(ism);
-                    string print_settings = ConstructPrintSettings(ism);
+                    // The settings are sent as UTF-8, each led by its length in bytes.
+                    byte[] user_settings = Encoding.UTF8.GetBytes(ConstructUserSettings(ism));
+                    byte[] print_settings = Encoding.UTF8.GetBytes(ConstructPrintSettings(ism));
 
                     packet.Write((byte)BLOCK_TYPE.USER_SETTINGS);
-                    // The prefix is a character count, while BinaryWriter encodes chars as UTF-8.
-                    // The prefix matches the bytes written only when every character encodes to
-                    // one byte.
                     packet.Write((Int32)user_settings.Length);
-                    packet.Write(user_settings.ToCharArray());
+                    packet.Write(user_settings);
 
                     packet.Write((byte)BLOCK_TYPE.PRINT_SETTINGS);
                     packet.Write((Int32)print_settings.Length);
-                    packet.Write(print_settings.ToCharArray());
+                    packet.Write(print_settings);
 
                     MemoryStream preview_stm = ConstructPreview(ism);
 
@@ -235,12 +233,12 @@ namespace Lanrilor
 
                             totalSwathsToSend += control.PrependedBlankLineCount;
 
-                            // This counts the passes needed to advance past the running total of
-                            // lines, which includes earlier layers. For example, a total of 100
-                            // lines with a steady advance of 25 gives 4 passes. A block with an
-                            // advance of 0 or less makes this loop never end.
+                            // This counts the passes needed to advance past this layer's lines, as
+                            // the send loop below does. For example, 100 lines with a steady advance
+                            // of 25 gives 4 passes. A block with an advance of 0 or less makes this
+                            // loop never end.
                             int pspass = 0;
-                            int temp = totalSwathsToSend;
+                            int temp = (int)isifile.VerticalDots + control.PrependedBlankLineCount;
                             while (temp > 0)
                             {
                                 pspass++;
@@ -248,11 +246,11 @@ namespace Lanrilor
                                 control = pmode.ControlBlockList[control.NextControlBlockIndex];
                             }
 
-                            string layer_settings = ConstructLayerSettings(isifile, pmode, ism, pspass);
+                            byte[] layer_settings = Encoding.UTF8.GetBytes(ConstructLayerSettings(isifile, pmode, ism, pspass));
 
                             packet.Write((byte)BLOCK_TYPE.LAYER_SETTINGS);
                             packet.Write(layer_settings.Length);
-                            packet.Write(layer_settings.ToCharArray());
+                            packet.Write(layer_settings);
 
                             // The chain is restarted so that the passes sent follow the same
                             // sequence that was counted above.

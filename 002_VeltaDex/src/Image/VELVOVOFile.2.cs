@@ -445,7 +445,7 @@ namespace VeltaDex.Image
                 velvovoStream.Seek(0, SeekOrigin.End);
 
                 while (velvovoStream.Position < (previewBlockSize + previewOffset))
-                    fileOut.Write(0);
+                    velvovoStream.WriteByte(0);
 
                 fileOut.Write(lineBuff);
                 fileOut.Flush();

@@ -698,7 +698,7 @@ namespace VeltaDex.Image
 
             foreach (string listColor in colorMap.Colors)
             {
-                if (color.ToUpper() == listColor)
+                if (string.Equals(color, listColor, StringComparison.OrdinalIgnoreCase))
                 {
                     return ReadLine(lineNum, colorMap.Colors.IndexOf(listColor), ref readBuff, max_wcount);
                         

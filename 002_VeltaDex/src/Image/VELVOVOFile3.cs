@@ -31,7 +31,7 @@ namespace VeltaDex.Image
         protected double mediaThickness;
         protected double printModeHDpi;
         protected double printModeVDpi;
-        protected int printModeInterleave;
+        protected int printModeInterleave = 1;
         protected PrintDirection printModeDirection;
         protected string extrasXml;
         protected string headerText;
@@ -57,10 +57,10 @@ namespace VeltaDex.Image
         public VELVOVOFile3(string path, FileMode mode, FileAccess access, long fileStartOffset)
             : base(path, mode, access)
         {
+            startOffset = fileStartOffset;
             previewBlockSize = 0L;
             previewOffset = startOffset + 24576L;
             headerSize = 24576L;
-            startOffset = fileStartOffset;
         }
 
         public VELVOVOFile3(string path, FileMode mode, FileAccess access, ColorMap map)
@@ -164,6 +164,9 @@ namespace VeltaDex.Image
             stringHeader = toCopy.Header;
             headerText = toCopy.Header;
             ExtractHeaderInfo();
+            pixelsPerByte = (int)(8d / bpp);
+            hBytesPerLine = (hDots + pixelsPerByte - 1L) / pixelsPerByte;
+            imageSizeBytes = (ulong)(headerSize + previewBlockSize) + (ulong)(hBytesPerLine * vDots) * (ulong)colorMap.NumberOfColors;
             WriteHeaderToFile();
             if (toCopy.Preview != null)
             {
@@ -399,12 +402,14 @@ namespace VeltaDex.Image
             {
                 headerWriter.WriteElementString("direction", "bidirectional");
             }
+            headerWriter.WriteElementString("interleave", printModeInterleave.ToString());
             headerWriter.WriteEndElement();
             headerWriter.WriteStartElement("media");
             headerWriter.WriteElementString("mediawidth", mediaWidth.ToString());
             headerWriter.WriteElementString("mediaheight", mediaHeight.ToString());
             headerWriter.WriteElementString("mediathickness", mediaThickness.ToString());
             headerWriter.WriteEndElement();
+            headerWriter.WriteElementString("testprint", XmlConvert.ToString(testPrint));
             headerWriter.WriteElementString("previewsize", previewBlockSize.ToString());
             headerWriter.WriteEndElement();
             headerWriter.Flush();
@@ -553,7 +558,7 @@ namespace VeltaDex.Image
             else if (fileAccess == FileAccess.ReadWrite || fileAccess == FileAccess.Write)
             {
                 rawData = new byte[line.LineLength * colorMap.NumberOfColors];
-                encoded = new byte[line.LineLength * colorMap.NumberOfColors];
+                encoded = new byte[rawData.Length + rawData.Length / 128 + 1];
                 copyOffset = 0;
                 foreach (string color in colorMap.Colors)
                 {
@@ -641,12 +646,12 @@ namespace VeltaDex.Image
                 velvovoStream.Seek(lineStart, SeekOrigin.Begin);
                 buffer = new byte[bytesRead];
                 bytesRead = fileIn.Read(buffer, 0, bytesRead);
-                byte[] decoded = new byte[HorizontalDots * bpp * colorMap.NumberOfColors / 8L];
+                byte[] decoded = new byte[hBytesPerLine * colorMap.NumberOfColors];
                 if (compression == CompressionType.PACKBITS)
                 {
                     PackbitsCompression.Decode(decoded, 0, decoded.Length, buffer, bytesRead);
                 }
-                data = decoded[byteIndex];
+                data = decoded[hBytesPerLine * color + byteIndex];
                 return 1;
             }
             return -1;

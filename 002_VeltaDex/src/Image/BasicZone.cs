@@ -156,8 +156,8 @@ namespace VeltaDex.Image
                 for (lineIndex = 0; lineIndex < height; lineIndex++)
                 {
                     bzIndex = lineIndex / segmentHeight;
-                    if (bzIndex == numZones)
-                        bzIndex--;
+                    if (bzIndex >= numZones)
+                        bzIndex = numZones - 1;
                     int relativeLineIndex = lineIndex - bzIndex * segmentHeight;
                     BasicZone bz = bzs[bzIndex];
                     lines[lineIndex] = bz.lines[relativeLineIndex % bz.height].Clone();

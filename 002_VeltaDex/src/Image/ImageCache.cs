@@ -63,25 +63,24 @@ namespace VeltaDex.Image
 			}
 		}
 		/// <summary>
-		/// Drops the oldest numLines lines and tops the cache up again; does nothing at all while
-		/// no data source is set.
+		/// Drops the oldest numLines lines and tops the cache up again while a data source is set.
 		/// </summary>
 		public virtual void RetireLines(Int32 numLines)
 		{
 			if(numLines > 0)
 			{
+                // Asking to retire more lines than are cached empties the list instead of
+                // letting RemoveRange throw.
+                if (imageLineList.Count < numLines)
+                {
+                    imageLineList.Clear();
+                }
+                else
+                {
+                    imageLineList.RemoveRange(0, numLines);
+                }
 				if(dataSrc != null)
 				{
-                    // Asking to retire more lines than are cached empties the list instead of
-                    // letting RemoveRange throw.
-                    if (imageLineList.Count < numLines)
-                    {
-                        imageLineList.Clear();
-                    }
-                    else
-                    {
-                        imageLineList.RemoveRange(0, numLines);
-                    }
 					// Refill without gap padding, since padding belongs only at the front of an
 					// image.
 					CacheLines(0);

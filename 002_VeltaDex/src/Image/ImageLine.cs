@@ -33,9 +33,9 @@ namespace VeltaDex.Image
         {
             ImageLine clonedLine = new ImageLine();
 
-            // FillLine clones every ColorLine, so the copy shares no channel data with this line;
-            // LineLength is not copied and stays zero.
+            // FillLine clones every ColorLine, so the copy shares no channel data with this line.
             clonedLine.FillLine(imageName, LineNumber, lineData);
+            clonedLine.LineLength = lineLengthInBytes;
 
             return clonedLine;
         }
@@ -128,8 +128,8 @@ namespace VeltaDex.Image
         }
         public void ResizeLine(int pixels, int bpp)
         {
-            // Length in bytes is pixels times bpp, e.g. 100 pixels at 2 gives 200.
-            int resizedLength = pixels * bpp;
+            // Length in bytes holds pixels times bpp bits, e.g. 100 pixels at 2 gives 25.
+            int resizedLength = (pixels * bpp + 7) / 8;
             if (lineData.Count > 0)
             {
                 for (int index = 0; index < lineData.Count; index++)
@@ -189,9 +189,7 @@ namespace VeltaDex.Image
             }
             else
             {
-                // Assigning the parameter changes only the local copy, so the caller's ColorLine
-                // is left unchanged when no colour matches.
-                colorLine = new ColorLine(color, lineLengthInBytes);
+                colorLine.FillLine(new ColorLine(color, lineLengthInBytes));
             }
             line = null;
         }
@@ -228,6 +226,7 @@ namespace VeltaDex.Image
             {
                 lineData.Add(new ColorLine(colors[index], width));
             }
+            lineLengthInBytes = width;
         }
 
         public void ConvertToGapLine(ColorMap colors, long width)
@@ -238,6 +237,7 @@ namespace VeltaDex.Image
             {
                 lineData.Add(new ColorLine(colors[index], width));
             }
+            lineLengthInBytes = (int)width;
         }
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace VeltaDex.Image
             {
                 colorMap = new ColorMap(line.LineColorMap);
                 //check to see if we need to resize line
-                if (LineLength < offset + count - 1)
+                if (LineLength < offset + count)
                 {
                     ResizeLine(offset + count);
                 }

@@ -249,11 +249,10 @@ namespace VeltaDex.Image
                 val = Math.Sin(arg) * (waveHeight / 2.0);
                 nozzle = (int)(val + waveHeight / 2.0 + 0.5);
                 randVal = rand.Next(randMax + 1);
-                // Adds -2, 0 or +2 to the sine value, so the top nozzle can go 2 below 0 or 2
-                // above waveHeight.
+                // Adds -2, 0 or +2 to the sine value, kept within top nozzles 0..waveHeight.
                 randVal = randVal * 2 - randMax;
 
-                topActiveNozzleTable[index] = nozzle + randVal;
+                topActiveNozzleTable[index] = Math.Max(0, Math.Min(waveHeight, nozzle + randVal));
             }
         }
 

@@ -58,7 +58,8 @@ namespace VeltaDex.Image
                 throw new NullReferenceException();
             }
             else
-                sourceFile = file;           
+                sourceFile = file;
+            this.isMaskFile = isMaskFile;
         }
                
         /// <summary>

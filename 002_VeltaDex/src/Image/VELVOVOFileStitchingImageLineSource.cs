@@ -267,7 +267,7 @@ namespace VeltaDex.Image
                     si.StartingSourceLine = (long)(sourceInfo[imageIndex].VerticalImageOffset * vDPI);
                     si.SourceLine = si.StartingSourceLine;
 
-                    si.VerticalGapLines = (long)(sourceInfo[imageIndex].VerticalCopyGap * sourceInfo[0].VerticalGapDPI);
+                    si.VerticalGapLines = (long)(sourceInfo[imageIndex].VerticalCopyGap * sourceInfo[imageIndex].VerticalGapDPI);
 
                     si.VerticalGapLineCounter = si.VerticalGapLines;
                     si.VerticalCopies = sourceInfo[imageIndex].VerticalCopies;
@@ -282,7 +282,7 @@ namespace VeltaDex.Image
                         for (int copyIndex = 0; copyIndex < sourceInfo[imageIndex].HorizontalCopies; copyIndex++)
                         {
                             SingleSourceInfo copy = si.GetCopy();
-                            copy.LeftPixelEdge = individualImages[imageIndex + copyIndex].LeftByteEdge * 8 + sourceWidthPixels +  //pixel offset of previous image plus the pixel width of base image
+                            copy.LeftPixelEdge = individualImages[individualImages.Count - 1].LeftByteEdge * 8 + sourceWidthPixels +  //pixel offset of previous image plus the pixel width of base image
                                 (int)(sourceInfo[imageIndex].HorizontalCopyGap * this.hDPI * this.bpp);
                             copy.LeftByteEdge = copy.LeftPixelEdge / 8;
                             if (copy.LeftPixelEdge % 8 != 0)
@@ -290,7 +290,6 @@ namespace VeltaDex.Image
 
                             individualImages.Add(copy);
                         }
-                        imageIndex += sourceInfo[imageIndex].HorizontalCopies - 1;
                     }
                 }          
             }

@@ -1,0 +1,257 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Lanrilor;
+using VeltaDex.Image;
+using Xunit;
+
+namespace VeltaDex.Tests
+{
+    /// <summary>
+    /// Writes the files the image tests read, through the project's own writers.
+    /// </summary>
+    internal static class TestImages
+    {
+        public static string NewPath(string extension)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "VeltaDexTests");
+            Directory.CreateDirectory(folder);
+            return Path.Combine(folder, Guid.NewGuid().ToString("N") + extension);
+        }
+
+        /// <summary>
+        /// lines[line][colour] of 1-bit data; pattern data or, with a seed, random bytes.
+        /// </summary>
+        public static byte[][][] Data(int lines, int colors, int bytes, int seed)
+        {
+            Random random = new Random(seed);
+            return Enumerable.Range(0, lines).Select(l => Enumerable.Range(0, colors).Select(c =>
+                Enumerable.Range(0, bytes).Select(b => seed == 0 ? (byte)(l * 16 + c * 4 + b % 2) : (byte)random.Next(256)).ToArray()).ToArray()).ToArray();
+        }
+
+        public static ImageLine Line(string[] colors, byte[][] data)
+        {
+            ImageLine line = new ImageLine();
+            line.FillLine("test", 0, colors, ref data);
+            return line;
+        }
+
+        /// <summary>
+        /// A v7 (uncompressed) or v8 PACKBITS layer at the offset (the end of an existing file) or
+        /// in a new file.
+        /// </summary>
+        public static string WriteLayer(string path, CompressionType compression, string[] colors, byte[][][] lines)
+        {
+            long offset = File.Exists(path) ? new FileInfo(path).Length : 0L;
+            VELVOVOFile3 file = new VELVOVOFile3(path, offset == 0L ? FileMode.Create : FileMode.Open, FileAccess.ReadWrite, new ColorMap(colors), offset);
+            file.OpenNoRead();
+            Describe(file, compression, lines);
+            file.WriteHeaderToFile();
+            foreach (byte[][] line in lines)
+            {
+                file.WriteNextLine(Line(colors, line));
+            }
+            file.Dispose();
+            return path;
+        }
+
+        public static void Describe(VELVOVOFile3 file, CompressionType compression, byte[][][] lines)
+        {
+            file.Version = compression == CompressionType.NONE ? 7d : 8d;
+            file.Compression = compression;
+            // A width that ends inside the last byte.
+            file.HorizontalDots = lines[0][0].Length * 8 - 3;
+            file.VerticalDots = lines.Length;
+            file.HorizontalDotsPerInch = 8d;
+            file.VerticalDotsPerInch = 4d;
+            file.PrintModePasses = 2;
+            file.PrintModeInterleave = 2;
+            file.TestPrint = true;
+        }
+    }
+
+    public class ImageFileTests
+    {
+        private static readonly string[] Colors = { "cyan", "black" };
+
+        [Fact]
+        public void LayerFilesReadBackWhatWasWritten()
+        {
+            byte[][][] lines = TestImages.Data(3, 2, 4, 0);
+            foreach (CompressionType compression in new[] { CompressionType.NONE, CompressionType.PACKBITS })
+            {
+                VELVOVOFile3 file = new VELVOVOFile3(TestImages.WriteLayer(TestImages.NewPath(".velvovo"), compression, Colors, lines), FileMode.Open, FileAccess.Read);
+                Assert.True(file.Open());
+                Assert.Equal(compression, file.Compression);
+                Assert.Equal(3L, file.VerticalDots);
+                byte[] buffer = new byte[4];
+                Assert.Equal(4, file.ReadLine(2L, 1, ref buffer, 4L));
+                Assert.Equal(lines[2][1], buffer);
+                byte data;
+                Assert.Equal(1, file.ReadByte(1L, 0, 3, out data));
+                Assert.Equal(lines[1][0][3], data);
+                file.Dispose();
+            }
+
+            // Legacy text header (v6) with a BMP preview, read by the XML file class.
+            string path = TestImages.NewPath(".velvovo");
+            VELVOVOFile2 legacy = new PreviewedLegacyFile(path);
+            legacy.Open();
+            legacy.HorizontalDots = 32;
+            legacy.VerticalDots = 3;
+            legacy.DotsPerInch = 180;
+            legacy.WriteHeaderToFile();
+            byte[][][] cmyk = TestImages.Data(3, 4, 4, 0);
+            for (int index = 0; index < 3; index++)
+            {
+                legacy.WriteLine(index, cmyk[index].ToList());
+            }
+            legacy.WriteImagePreview();
+            legacy.Dispose();
+            VELVOVOFile3 read = new VELVOVOFile3(path, FileMode.Open, FileAccess.Read);
+            Assert.True(read.Open());
+            Assert.Equal(6d, read.Version);
+            Assert.NotNull(read.Preview);
+            byte[] line = new byte[4];
+            read.ReadLine(1L, 3, ref line, 4L);
+            Assert.Equal(cmyk[1][3], line);
+            read.Dispose();
+        }
+
+        [Fact]
+        public void PackbitsLayerKeepsIncompressibleLinesEveryColourAndThePrintMode()
+        {
+            byte[][][] lines = TestImages.Data(2, 2, 64, 5);
+            VELVOVOFile3 file = new VELVOVOFile3(TestImages.WriteLayer(TestImages.NewPath(".velvovo"), CompressionType.PACKBITS, Colors, lines), FileMode.Open, FileAccess.Read);
+            Assert.True(file.Open());
+            byte[] buffer = new byte[64];
+            file.ReadLine(1L, 1, ref buffer, 64L);
+            Assert.Equal(lines[1][1], buffer);
+            byte data;
+            file.ReadByte(1L, 1, 63, out data);
+            Assert.Equal(lines[1][1][63], data);
+            Assert.Equal(2, file.PrintModeInterleave);
+            Assert.True(file.TestPrint);
+            file.Dispose();
+        }
+
+        [Fact]
+        public void LegacyFileAppendsLinesAfterThePreviewAndFindsColoursByName()
+        {
+            string path = TestImages.NewPath(".velvovo");
+            VELVOVOFile2 legacy = new VELVOVOFile2(path, FileMode.Create, FileAccess.ReadWrite);
+            legacy.Open();
+            legacy.ImageName = "x";
+            legacy.HorizontalDots = 16;
+            legacy.VerticalDots = 2;
+            legacy.DotsPerInch = 180;
+            legacy.WriteHeaderToFile();
+            byte[][][] cmyk = TestImages.Data(2, 4, 2, 0);
+            foreach (byte[][] line in cmyk)
+            {
+                legacy.WriteNextLine(line.SelectMany(b => b).ToArray());
+            }
+            legacy.Dispose();
+            VELVOVOFile2 read = new VELVOVOFile2(path, FileMode.Open, FileAccess.Read);
+            read.Open();
+            byte[] buffer = new byte[2];
+            Assert.Equal(2, read.ReadLine(1L, "Black", ref buffer, 2L));
+            Assert.Equal(cmyk[1][3], buffer);
+            read.Dispose();
+        }
+
+        [Fact]
+        public void HeaderCopyAtAnOffsetKeepsThePreviewAndTheLinePlaces()
+        {
+            byte[][][] lines = TestImages.Data(2, 2, 4, 0);
+            string templatePath = TestImages.NewPath(".velvovo");
+            PreviewLayer template = new PreviewLayer(templatePath);
+            template.OpenNoRead();
+            TestImages.Describe(template, CompressionType.NONE, lines);
+            template.WriteHeaderToFile();
+            template.WriteImagePreview();
+            template.Dispose();
+            VELVOVOFile3 source = new VELVOVOFile3(templatePath, FileMode.Open, FileAccess.Read);
+            Assert.True(source.Open());
+
+            string path = TestImages.NewPath(".velvovo");
+            File.WriteAllBytes(path, new byte[100]);
+            VELVOVOFile3 copy = new VELVOVOFile3(path, FileMode.Open, FileAccess.ReadWrite, 100L);
+            copy.CopyHeaderAndPreviewThenOpen(source);
+            copy.WriteLine(1L, TestImages.Line(Colors, lines[1]));
+            copy.Dispose();
+            source.Dispose();
+
+            VELVOVOFile3 read = new VELVOVOFile3(path, FileMode.Open, FileAccess.Read, 100L);
+            Assert.True(read.Open());
+            Assert.NotNull(read.Preview);
+            byte[] buffer = new byte[4];
+            read.ReadLine(1L, 1, ref buffer, 4L);
+            Assert.Equal(lines[1][1], buffer);
+            read.Dispose();
+        }
+
+        [Fact]
+        public void MultifileGivesItsHeaderPreviewExtrasAndLayers()
+        {
+            string path = TestImages.NewPath(".ism");
+            MemoryStream preview = new MemoryStream();
+            new Bitmap(4, 2).Save(preview, ImageFormat.Bmp);
+            string settings = "<PrintSettings><Job><DotSize>2</DotSize><BiDirectional>1</BiDirectional><MediaType>paper</MediaType><ImageBackground>0</ImageBackground>"
+                + "<Resolution><Horiz><Value>600</Value></Horiz><Vert><Value>600</Value></Vert></Resolution><ColorPasses>4</ColorPasses>"
+                + "<NumberOfCopies>3</NumberOfCopies><GenerateUnderbase>0</GenerateUnderbase></Job></PrintSettings>";
+            string header = "<header><imagename>job</imagename><version>1</version><hinches>4</hinches><vinches>1</vinches><testprint>true</testprint><previewsize>"
+                + preview.Length + "</previewsize><extras>" + settings + "</extras></header>";
+            File.WriteAllBytes(path, Encoding.ASCII.GetBytes(header).Concat(preview.ToArray()).ToArray());
+            byte[][][] first = TestImages.Data(2, 2, 4, 0);
+            byte[][][] second = TestImages.Data(3, 2, 4, 9);
+            TestImages.WriteLayer(path, CompressionType.NONE, Colors, first);
+            TestImages.WriteLayer(path, CompressionType.NONE, Colors, second);
+
+            LanrilorISMFile job = new LanrilorISMFile(path);
+            job.Open();
+            List<VELVOVOFile3> layers = job.GetLayers<VELVOVOFile3>();
+            Assert.Equal(2, layers.Count);
+            Assert.Equal(4d, job.Width);
+            Assert.True(job.TestPrint);
+            Assert.NotNull(job.GlobalPreview);
+            Assert.Equal(3, job.GUISettings.numberOfCopies);
+            byte[] buffer = new byte[4];
+            layers[1].ReadLine(2L, 1, ref buffer, 4L);
+            Assert.Equal(second[2][1], buffer);
+            Assert.Equal(2, layers[1].PrintModePasses);
+            layers.ForEach(layer => layer.Dispose());
+            job.Dispose();
+        }
+
+        /// <summary>
+        /// Hands in the preview: libgdiplus cannot SetPixel on the 16-bit bitmap that
+        /// CreateImagePreview draws.
+        /// </summary>
+        private class PreviewedLegacyFile : VELVOVOFile2
+        {
+            public PreviewedLegacyFile(string path)
+                : base(path, FileMode.Create, FileAccess.ReadWrite)
+            {
+                imagePreview = new Bitmap(8, 4);
+            }
+        }
+
+        /// <summary>
+        /// A layer writer with a preview block, as the files a RIP makes have.
+        /// </summary>
+        private class PreviewLayer : VELVOVOFile3
+        {
+            public PreviewLayer(string path)
+                : base(path, FileMode.Create, FileAccess.ReadWrite, new ColorMap(Colors))
+            {
+                previewBlockSize = 4096L;
+                imagePreview = new Bitmap(4, 2);
+            }
+        }
+    }
+}

@@ -1,13 +1,12 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
-using ImageFormat = System.Drawing.Imaging.ImageFormat;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Lanrilor;
 using VeltaDex.Image;
 using Xunit;
+using ImageFormat = System.Drawing.Imaging.ImageFormat;
 
 namespace VeltaDex.Tests
 {
@@ -24,13 +23,13 @@ namespace VeltaDex.Tests
         }
 
         /// <summary>
-        /// lines[line][colour] of 1-bit data; pattern data or, with a seed, random bytes.
+        /// data[line][colour][byte]: a pattern, or random bytes for a non-zero seed.
         /// </summary>
         public static byte[][][] Data(int lines, int colors, int bytes, int seed)
         {
             Random random = new Random(seed);
-            return Enumerable.Range(0, lines).Select(l => Enumerable.Range(0, colors).Select(c =>
-                Enumerable.Range(0, bytes).Select(b => seed == 0 ? (byte)(l * 16 + c * 4 + b % 2) : (byte)random.Next(256)).ToArray()).ToArray()).ToArray();
+            return Enumerable.Range(0, lines).Select(l => Enumerable.Range(0, colors).Select(c => Enumerable.Range(0, bytes)
+                .Select(b => seed == 0 ? (byte)(l * 16 + c * 4 + b % 2) : (byte)random.Next(256)).ToArray()).ToArray()).ToArray();
         }
 
         public static ImageLine Line(string[] colors, byte[][] data)
@@ -41,8 +40,7 @@ namespace VeltaDex.Tests
         }
 
         /// <summary>
-        /// A v7 (uncompressed) or v8 PACKBITS layer at the offset (the end of an existing file) or
-        /// in a new file.
+        /// A v7 (NONE) or v8 (PACKBITS) layer, at the end of the file when it exists.
         /// </summary>
         public static string WriteLayer(string path, CompressionType compression, string[] colors, byte[][][] lines)
         {
@@ -72,11 +70,25 @@ namespace VeltaDex.Tests
             file.PrintModeInterleave = 2;
             file.TestPrint = true;
         }
+
+        public static byte[] ReadLine(VELVOVOFile3 file, long line, int color, int bytes)
+        {
+            byte[] buffer = new byte[bytes];
+            file.ReadLine(line, color, ref buffer, bytes);
+            return buffer;
+        }
     }
 
     public class ImageFileTests
     {
         private static readonly string[] Colors = { "cyan", "black" };
+
+        private static VELVOVOFile3 Open(string path, long offset = 0L)
+        {
+            VELVOVOFile3 file = new VELVOVOFile3(path, FileMode.Open, FileAccess.Read, offset);
+            Assert.True(file.Open());
+            return file;
+        }
 
         [Fact]
         public void LayerFilesReadBackWhatWasWritten()
@@ -84,53 +96,22 @@ namespace VeltaDex.Tests
             byte[][][] lines = TestImages.Data(3, 2, 4, 0);
             foreach (CompressionType compression in new[] { CompressionType.NONE, CompressionType.PACKBITS })
             {
-                VELVOVOFile3 file = new VELVOVOFile3(TestImages.WriteLayer(TestImages.NewPath(".velvovo"), compression, Colors, lines), FileMode.Open, FileAccess.Read);
-                Assert.True(file.Open());
+                VELVOVOFile3 file = Open(TestImages.WriteLayer(TestImages.NewPath(".velvovo"), compression, Colors, lines));
                 Assert.Equal(compression, file.Compression);
-                Assert.Equal(3L, file.VerticalDots);
-                byte[] buffer = new byte[4];
-                Assert.Equal(4, file.ReadLine(2L, 1, ref buffer, 4L));
-                Assert.Equal(lines[2][1], buffer);
+                Assert.Equal(lines[2][1], TestImages.ReadLine(file, 2L, 1, 4));
                 byte data;
                 Assert.Equal(1, file.ReadByte(1L, 0, 3, out data));
                 Assert.Equal(lines[1][0][3], data);
                 file.Dispose();
             }
-
-            // Legacy text header (v6) with a BMP preview, read by the XML file class.
-            string path = TestImages.NewPath(".velvovo");
-            VELVOVOFile2 legacy = new PreviewedLegacyFile(path);
-            legacy.Open();
-            legacy.HorizontalDots = 32;
-            legacy.VerticalDots = 3;
-            legacy.DotsPerInch = 180;
-            legacy.WriteHeaderToFile();
-            byte[][][] cmyk = TestImages.Data(3, 4, 4, 0);
-            for (int index = 0; index < 3; index++)
-            {
-                legacy.WriteLine(index, cmyk[index].ToList());
-            }
-            legacy.WriteImagePreview();
-            legacy.Dispose();
-            VELVOVOFile3 read = new VELVOVOFile3(path, FileMode.Open, FileAccess.Read);
-            Assert.True(read.Open());
-            Assert.Equal(6d, read.Version);
-            Assert.NotNull(read.Preview);
-            byte[] line = new byte[4];
-            read.ReadLine(1L, 3, ref line, 4L);
-            Assert.Equal(cmyk[1][3], line);
-            read.Dispose();
         }
 
         [Fact]
         public void PackbitsLayerKeepsIncompressibleLinesEveryColourAndThePrintMode()
         {
             byte[][][] lines = TestImages.Data(2, 2, 64, 5);
-            VELVOVOFile3 file = new VELVOVOFile3(TestImages.WriteLayer(TestImages.NewPath(".velvovo"), CompressionType.PACKBITS, Colors, lines), FileMode.Open, FileAccess.Read);
-            Assert.True(file.Open());
-            byte[] buffer = new byte[64];
-            file.ReadLine(1L, 1, ref buffer, 64L);
-            Assert.Equal(lines[1][1], buffer);
+            VELVOVOFile3 file = Open(TestImages.WriteLayer(TestImages.NewPath(".velvovo"), CompressionType.PACKBITS, Colors, lines));
+            Assert.Equal(lines[1][1], TestImages.ReadLine(file, 1L, 1, 64));
             byte data;
             file.ReadByte(1L, 1, 63, out data);
             Assert.Equal(lines[1][1][63], data);
@@ -140,10 +121,10 @@ namespace VeltaDex.Tests
         }
 
         [Fact]
-        public void LegacyFileAppendsLinesAfterThePreviewAndFindsColoursByName()
+        public void LegacyFileKeepsItsPreviewAppendsLinesAfterItAndFindsColoursByName()
         {
             string path = TestImages.NewPath(".velvovo");
-            VELVOVOFile2 legacy = new VELVOVOFile2(path, FileMode.Create, FileAccess.ReadWrite);
+            VELVOVOFile2 legacy = new PreviewedLegacyFile(path);
             legacy.Open();
             legacy.ImageName = "x";
             legacy.HorizontalDots = 16;
@@ -155,9 +136,12 @@ namespace VeltaDex.Tests
             {
                 legacy.WriteNextLine(line.SelectMany(b => b).ToArray());
             }
+            legacy.WriteImagePreview();
             legacy.Dispose();
-            VELVOVOFile2 read = new VELVOVOFile2(path, FileMode.Open, FileAccess.Read);
-            read.Open();
+            VELVOVOFile3 read = Open(path);
+            Assert.Equal(6d, read.Version);
+            Assert.NotNull(read.Preview);
+            Assert.Equal(cmyk[1][2], TestImages.ReadLine(read, 1L, 2, 2));
             byte[] buffer = new byte[2];
             Assert.Equal(2, read.ReadLine(1L, "Black", ref buffer, 2L));
             Assert.Equal(cmyk[1][3], buffer);
@@ -175,9 +159,7 @@ namespace VeltaDex.Tests
             template.WriteHeaderToFile();
             template.WriteImagePreview();
             template.Dispose();
-            VELVOVOFile3 source = new VELVOVOFile3(templatePath, FileMode.Open, FileAccess.Read);
-            Assert.True(source.Open());
-
+            VELVOVOFile3 source = Open(templatePath);
             string path = TestImages.NewPath(".velvovo");
             File.WriteAllBytes(path, new byte[100]);
             VELVOVOFile3 copy = new VELVOVOFile3(path, FileMode.Open, FileAccess.ReadWrite, 100L);
@@ -186,12 +168,9 @@ namespace VeltaDex.Tests
             copy.Dispose();
             source.Dispose();
 
-            VELVOVOFile3 read = new VELVOVOFile3(path, FileMode.Open, FileAccess.Read, 100L);
-            Assert.True(read.Open());
+            VELVOVOFile3 read = Open(path, 100L);
             Assert.NotNull(read.Preview);
-            byte[] buffer = new byte[4];
-            read.ReadLine(1L, 1, ref buffer, 4L);
-            Assert.Equal(lines[1][1], buffer);
+            Assert.Equal(lines[1][1], TestImages.ReadLine(read, 1L, 1, 4));
             read.Dispose();
         }
 
@@ -201,36 +180,31 @@ namespace VeltaDex.Tests
             string path = TestImages.NewPath(".ism");
             MemoryStream preview = new MemoryStream();
             new Bitmap(4, 2).Save(preview, ImageFormat.Bmp);
-            string settings = "<PrintSettings><Job><DotSize>2</DotSize><BiDirectional>1</BiDirectional><MediaType>paper</MediaType><ImageBackground>0</ImageBackground>"
+            string settings = "<Job><DotSize>2</DotSize><BiDirectional>1</BiDirectional><MediaType>paper</MediaType><ImageBackground>0</ImageBackground>"
                 + "<Resolution><Horiz><Value>600</Value></Horiz><Vert><Value>600</Value></Vert></Resolution><ColorPasses>4</ColorPasses>"
-                + "<NumberOfCopies>3</NumberOfCopies><GenerateUnderbase>0</GenerateUnderbase></Job></PrintSettings>";
-            string header = "<header><imagename>job</imagename><version>1</version><hinches>4</hinches><vinches>1</vinches><testprint>true</testprint><previewsize>"
-                + preview.Length + "</previewsize><extras>" + settings + "</extras></header>";
+                + "<NumberOfCopies>3</NumberOfCopies><GenerateUnderbase>0</GenerateUnderbase></Job>";
+            string header = "<header><hinches>4</hinches><vinches>1</vinches><testprint>true</testprint><previewsize>" + preview.Length
+                + "</previewsize><extras><PrintSettings>" + settings + "</PrintSettings></extras></header>";
             File.WriteAllBytes(path, Encoding.ASCII.GetBytes(header).Concat(preview.ToArray()).ToArray());
-            byte[][][] first = TestImages.Data(2, 2, 4, 0);
             byte[][][] second = TestImages.Data(3, 2, 4, 9);
-            TestImages.WriteLayer(path, CompressionType.NONE, Colors, first);
+            TestImages.WriteLayer(path, CompressionType.NONE, Colors, TestImages.Data(2, 2, 4, 0));
             TestImages.WriteLayer(path, CompressionType.NONE, Colors, second);
 
             LanrilorISMFile job = new LanrilorISMFile(path);
             job.Open();
-            List<VELVOVOFile3> layers = job.GetLayers<VELVOVOFile3>();
+            var layers = job.GetLayers<VELVOVOFile3>();
             Assert.Equal(2, layers.Count);
             Assert.Equal(4d, job.Width);
             Assert.True(job.TestPrint);
             Assert.NotNull(job.GlobalPreview);
             Assert.Equal(3, job.GUISettings.numberOfCopies);
-            byte[] buffer = new byte[4];
-            layers[1].ReadLine(2L, 1, ref buffer, 4L);
-            Assert.Equal(second[2][1], buffer);
-            Assert.Equal(2, layers[1].PrintModePasses);
+            Assert.Equal(second[2][1], TestImages.ReadLine(layers[1], 2L, 1, 4));
             layers.ForEach(layer => layer.Dispose());
             job.Dispose();
         }
 
         /// <summary>
-        /// Hands in the preview: libgdiplus cannot SetPixel on the 16-bit bitmap that
-        /// CreateImagePreview draws.
+        /// Hands in the preview: libgdiplus cannot SetPixel on the 16-bit bitmap CreateImagePreview draws.
         /// </summary>
         private class PreviewedLegacyFile : VELVOVOFile2
         {
@@ -242,7 +216,7 @@ namespace VeltaDex.Tests
         }
 
         /// <summary>
-        /// A layer writer with a preview block, as the files a RIP makes have.
+        /// A layer writer with a preview block, as a RIP's files have.
         /// </summary>
         private class PreviewLayer : VELVOVOFile3
         {

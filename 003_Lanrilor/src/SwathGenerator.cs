@@ -442,11 +442,11 @@ namespace Lanrilor
 
                 ImageLineSource source;
 
-                // A 1-bit mask is doubled vertically through a two-entry value table before use.
+                // A 1-bit mask is widened to 2 bits a pixel through a two-entry value table before use.
                 // Deeper masks are read as stored.
                 if (bitsPerPixel == 1)
                 {
-                    // scale the mask by two vertically
+                    // scale the mask pixels to 2 bits, as the image data is
                     byte[] colarray = new byte[2];
                     colarray[1] = 0x03;
 

@@ -73,7 +73,7 @@ namespace VeltaDex.Image
 
         public bool IsBlank()
         {
-            return Array.TrueForAll(lineData, b => b == 0);
+            return VeltaDex.Head.Helper.IsArrayBlank(lineData);
         }
 
         public void ResizeLine(int bytes)

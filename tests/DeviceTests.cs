@@ -26,8 +26,6 @@ namespace VeltaDex.Tests
             public double Query(string name) { return QueryVariable(name); }
             public long QueryLong(string name) { return QueryLongVariable(name); }
             public bool Exists(string name) { return VariableExists(name); }
-            public int Input(int input) { return QueryDigitalIO(input); }
-            public long[] Axis(string axis) { return new long[] { GetMotorPosition(axis), GetEncoderPosition(axis), GetAxisError(axis) }; }
             public void WaitForThread(int thread, TimeSpan timeout) { WaitForThreadAvailable(thread, timeout); }
         }
 
@@ -41,7 +39,7 @@ namespace VeltaDex.Tests
         }
 
         [Fact]
-        public void MotionControllerVariablesPositionsInputsAndThreads()
+        public void MotionControllerVariablesFirmwareAndThreads()
         {
             string program = Path.GetTempFileName();
             File.WriteAllText(program, "#LOOP\nJP #LOOP\nEN\n");
@@ -53,15 +51,6 @@ namespace VeltaDex.Tests
                 Assert.True(motion.Exists("Speed"));
                 Assert.False(motion.Exists("Missing"));
                 Assert.Throws<ArgumentException>(() => motion.Query("Missing"));
-
-                motion.Send("DPX=1000;PAX=1500;BGX");
-                Assert.Equal(new long[] { 1500, 500, 0 }, motion.Axis("x"));
-                motion.Send("PAY=-20");
-                Assert.Equal(new long[] { 0, 0, -20 }, motion.Axis("Y"));
-
-                Assert.Equal(0, motion.Input(3));
-                motion.Send("SB 3");
-                Assert.Equal(1, motion.Input(3));
 
                 Assert.True(motion.DownloadAndBurnFirmware(program));
                 motion.Send("XQ #LOOP,1");

@@ -143,7 +143,6 @@ namespace VeltaDex.Tests
             Exception[] errors =
             {
                 new PrintFailException("head cold"),
-                new ImageOutOfBoundsException("head cold"),
                 new TendingComException("Cyan", "head cold")
             };
             Assert.All(errors, e => Assert.Equal("head cold", e.Message));

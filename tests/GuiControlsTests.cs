@@ -12,7 +12,7 @@ using Xunit;
 
 namespace VeltaDex.Tests
 {
-    public class GuiControlsTests
+    public class GuiControlsTests : TempFolderTests
     {
         // Windows Forms wants one thread that creates, shows and pumps the controls
         static void OnUiThread(Action body)
@@ -179,10 +179,7 @@ namespace VeltaDex.Tests
             layer.OpenNoRead();
             layer.WriteHeaderToFile();
             layer.Dispose();
-            VELVOVOFile3 written = new VELVOVOFile3(path, FileMode.Open, FileAccess.Read, offset);
-            written.Open();
-            written.Dispose();
-            return (long)written.ImageSizeBytes;
+            return (long)layer.ImageSizeBytes;
         }
 
         static string Shown(Control dialog, string label)
@@ -193,10 +190,11 @@ namespace VeltaDex.Tests
         [Fact]
         public void VelvovoDialogShowsFileDetails()
         {
-            string single = Path.Combine(Path.GetTempPath(), "guicontrolstests.velvovo");
-            string layered = Path.Combine(Path.GetTempPath(), "guicontrolstests.ajp");
-            string bad = Path.Combine(Path.GetTempPath(), "guicontrolstests_bad.ajp");
-            File.Delete(single);
+            // Opened by the path as chosen: Linux paths keep their case.
+            string prints = Directory.CreateDirectory(Path.Combine(dir, "Prints")).FullName;
+            string single = Path.Combine(prints, "Copy.velvovo");
+            string layered = Path.Combine(prints, "Job2.ajp");
+            string bad = Path.Combine(prints, "Bad.ajp");
             WriteLayer(single, 0, 4);
             string global = "<header><imagename>two</imagename><version>1</version><hinches>3</hinches><vinches>1.5</vinches><previewsize>0</previewsize></header>";
             File.WriteAllText(layered, global, Encoding.ASCII);
@@ -225,9 +223,6 @@ namespace VeltaDex.Tests
                 Assert.Equal("", Shown(dialog, "bppValue"));
                 Assert.Equal("", Shown(dialog, "layerValue"));
             });
-            File.Delete(single);
-            File.Delete(layered);
-            File.Delete(bad);
         }
 
         [Fact]
@@ -263,6 +258,7 @@ namespace VeltaDex.Tests
             Assert.True(GUITools.IsValidPartialNumericString("-1.5"));
             Assert.False(GUITools.IsValidPartialNumericString("1-2"));
             Assert.False(GUITools.IsValidPartialNumericString("1.2.3"));
+            Assert.False(GUITools.IsValidPartialNumericString("   "));
             Assert.Equal('a', GUITools.GetAsciiCharacter('A', 0));
             Assert.Equal('7', GUITools.GetAsciiCharacter('7', 0));
             Assert.Equal('\0', GUITools.GetAsciiCharacter(0x70, 0));

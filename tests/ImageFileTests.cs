@@ -1,8 +1,10 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Lanrilor;
 using VeltaDex.Image;
 using Xunit;
@@ -11,16 +13,33 @@ using ImageFormat = System.Drawing.Imaging.ImageFormat;
 namespace VeltaDex.Tests
 {
     /// <summary>
+    /// A folder of its own for each test's files, removed after the test.
+    /// </summary>
+    public abstract class TempFolderTests : IDisposable
+    {
+        protected readonly string dir = Path.Combine(Path.GetTempPath(), "VeltaDexTests-" + Guid.NewGuid().ToString("N"));
+
+        protected TempFolderTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        protected string NewPath(string extension)
+        {
+            return Path.Combine(dir, Guid.NewGuid().ToString("N") + extension);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+    }
+
+    /// <summary>
     /// Writes the files the image tests read, through the project's own writers.
     /// </summary>
     internal static class TestImages
     {
-        public static string NewPath(string extension)
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "VeltaDexTests");
-            Directory.CreateDirectory(folder);
-            return Path.Combine(folder, Guid.NewGuid().ToString("N") + extension);
-        }
 
         /// <summary>
         /// data[line][colour][byte]: a pattern, or random bytes for a non-zero seed.
@@ -40,7 +59,7 @@ namespace VeltaDex.Tests
         }
 
         /// <summary>
-        /// A v7 (NONE) or v8 (PACKBITS) layer, at the end of the file when it exists.
+        /// A v7 (NONE) or v8 (PACKBITS) layer, at the end of the file when it exists, written line by line.
         /// </summary>
         public static string WriteLayer(string path, CompressionType compression, string[] colors, byte[][][] lines)
         {
@@ -49,9 +68,9 @@ namespace VeltaDex.Tests
             file.OpenNoRead();
             Describe(file, compression, lines);
             file.WriteHeaderToFile();
-            foreach (byte[][] line in lines)
+            for (int y = 0; y < lines.Length; y++)
             {
-                file.WriteNextLine(Line(colors, line));
+                file.WriteLine(y, Line(colors, lines[y]));
             }
             file.Dispose();
             return path;
@@ -79,7 +98,7 @@ namespace VeltaDex.Tests
         }
     }
 
-    public class ImageFileTests
+    public class ImageFileTests : TempFolderTests
     {
         private static readonly string[] Colors = { "cyan", "black" };
 
@@ -93,37 +112,53 @@ namespace VeltaDex.Tests
         [Fact]
         public void LayerFilesReadBackWhatWasWritten()
         {
-            byte[][][] lines = TestImages.Data(3, 2, 4, 0);
+            // Random bytes: packbits keeps most of them as literal runs.
+            byte[][][] lines = TestImages.Data(3, 2, 64, 5);
             foreach (CompressionType compression in new[] { CompressionType.NONE, CompressionType.PACKBITS })
             {
-                VELVOVOFile3 file = Open(TestImages.WriteLayer(TestImages.NewPath(".velvovo"), compression, Colors, lines));
+                VELVOVOFile3 file = Open(TestImages.WriteLayer(NewPath(".velvovo"), compression, Colors, lines));
                 Assert.Equal(compression, file.Compression);
-                Assert.Equal(lines[2][1], TestImages.ReadLine(file, 2L, 1, 4));
+                Assert.Equal(2, file.PrintModeInterleave);
+                Assert.True(file.TestPrint);
+                Assert.Equal(lines[2][1], TestImages.ReadLine(file, 2L, 1, 64));
+                Assert.Equal(lines[1][1].Take(4), TestImages.ReadLine(file, 1L, 1, 4).Take(4));
                 byte data;
-                Assert.Equal(1, file.ReadByte(1L, 0, 3, out data));
-                Assert.Equal(lines[1][0][3], data);
+                Assert.Equal(1, file.ReadByte(1L, 1, 63, out data));
+                Assert.Equal(lines[1][1][63], data);
                 file.Dispose();
             }
         }
 
         [Fact]
-        public void PackbitsLayerKeepsIncompressibleLinesEveryColourAndThePrintMode()
+        public void HeaderDoublesReadBackUnderACommaDecimalCulture()
         {
-            byte[][][] lines = TestImages.Data(2, 2, 64, 5);
-            VELVOVOFile3 file = Open(TestImages.WriteLayer(TestImages.NewPath(".velvovo"), CompressionType.PACKBITS, Colors, lines));
-            Assert.Equal(lines[1][1], TestImages.ReadLine(file, 1L, 1, 64));
-            byte data;
-            file.ReadByte(1L, 1, 63, out data);
-            Assert.Equal(lines[1][1][63], data);
-            Assert.Equal(2, file.PrintModeInterleave);
-            Assert.True(file.TestPrint);
-            file.Dispose();
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                VELVOVOFile3 file = new VELVOVOFile3(NewPath(".velvovo"), FileMode.Create, FileAccess.ReadWrite, new ColorMap(Colors));
+                file.OpenNoRead();
+                TestImages.Describe(file, CompressionType.NONE, TestImages.Data(1, 2, 4, 0));
+                file.HorizontalDotsPerInch = file.PrintModeVerticalDpi = 362.5;
+                file.HorizontalCopyGap = 0.25;
+                file.WriteHeaderToFile();
+                file.Dispose();
+                VELVOVOFile3 read = Open(file.FilePath);
+                Assert.Equal(362.5, read.HorizontalDotsPerInch);
+                Assert.Equal(362.5, read.PrintModeVerticalDpi);
+                Assert.Equal(0.25, read.HorizontalCopyGap);
+                read.Dispose();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
         public void LegacyFileKeepsItsPreviewAppendsLinesAfterItAndFindsColoursByName()
         {
-            string path = TestImages.NewPath(".velvovo");
+            string path = NewPath(".velvovo");
             VELVOVOFile2 legacy = new PreviewedLegacyFile(path);
             legacy.Open();
             legacy.ImageName = "x";
@@ -152,7 +187,7 @@ namespace VeltaDex.Tests
         public void HeaderCopyAtAnOffsetKeepsThePreviewAndTheLinePlaces()
         {
             byte[][][] lines = TestImages.Data(2, 2, 4, 0);
-            string templatePath = TestImages.NewPath(".velvovo");
+            string templatePath = NewPath(".velvovo");
             PreviewLayer template = new PreviewLayer(templatePath);
             template.OpenNoRead();
             TestImages.Describe(template, CompressionType.NONE, lines);
@@ -160,7 +195,7 @@ namespace VeltaDex.Tests
             template.WriteImagePreview();
             template.Dispose();
             VELVOVOFile3 source = Open(templatePath);
-            string path = TestImages.NewPath(".velvovo");
+            string path = NewPath(".velvovo");
             File.WriteAllBytes(path, new byte[100]);
             VELVOVOFile3 copy = new VELVOVOFile3(path, FileMode.Open, FileAccess.ReadWrite, 100L);
             copy.CopyHeaderAndPreviewThenOpen(source);
@@ -177,7 +212,7 @@ namespace VeltaDex.Tests
         [Fact]
         public void MultifileGivesItsHeaderPreviewExtrasAndLayers()
         {
-            string path = TestImages.NewPath(".ism");
+            string path = NewPath(".ism");
             MemoryStream preview = new MemoryStream();
             new Bitmap(4, 2).Save(preview, ImageFormat.Bmp);
             string settings = "<Job><DotSize>2</DotSize><BiDirectional>1</BiDirectional><MediaType>paper</MediaType><ImageBackground>0</ImageBackground>"
@@ -187,17 +222,20 @@ namespace VeltaDex.Tests
                 + "</previewsize><extras><PrintSettings>" + settings + "</PrintSettings></extras></header>";
             File.WriteAllBytes(path, Encoding.ASCII.GetBytes(header).Concat(preview.ToArray()).ToArray());
             byte[][][] second = TestImages.Data(3, 2, 4, 9);
-            TestImages.WriteLayer(path, CompressionType.NONE, Colors, TestImages.Data(2, 2, 4, 0));
+            // The second layer starts where the packbits layer's last line ends.
+            TestImages.WriteLayer(path, CompressionType.PACKBITS, Colors, TestImages.Data(2, 2, 4, 0));
             TestImages.WriteLayer(path, CompressionType.NONE, Colors, second);
 
             LanrilorISMFile job = new LanrilorISMFile(path);
             job.Open();
             var layers = job.GetLayers<VELVOVOFile3>();
             Assert.Equal(2, layers.Count);
+            Assert.Equal(2, job.ImageCount);
             Assert.Equal(4d, job.Width);
             Assert.True(job.TestPrint);
             Assert.NotNull(job.GlobalPreview);
             Assert.Equal(3, job.GUISettings.numberOfCopies);
+            Assert.Equal(7d, layers[1].Version);
             Assert.Equal(second[2][1], TestImages.ReadLine(layers[1], 2L, 1, 4));
             layers.ForEach(layer => layer.Dispose());
             job.Dispose();

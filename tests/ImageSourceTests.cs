@@ -5,13 +5,13 @@ using Xunit;
 
 namespace VeltaDex.Tests
 {
-    public class ImageSourceTests
+    public class ImageSourceTests : TempFolderTests
     {
         private static readonly string[] Cyan = { "cyan" };
 
-        private static string Layer(string[] colors, byte[][][] lines)
+        private string Layer(string[] colors, byte[][][] lines)
         {
-            return TestImages.WriteLayer(TestImages.NewPath(".velvovo"), CompressionType.NONE, colors, lines);
+            return TestImages.WriteLayer(NewPath(".velvovo"), CompressionType.NONE, colors, lines);
         }
 
         private static VELVOVOFileImageLineSource Source(string path, bool mask = false)

@@ -17,7 +17,7 @@ namespace VeltaDex.Tests
     /// J1: job files written with the project's own classes, turned into a block stream by the host
     /// example run as a process (it finds PrintModes.xml and HeadsConfiguration.xml beside itself).
     /// </summary>
-    public class LanrilorTests : IDisposable
+    public class LanrilorTests : TempFolderTests
     {
         private class Layer
         {
@@ -27,20 +27,10 @@ namespace VeltaDex.Tests
             public int Height;
             public int Passes;
             public PrintDirection Direction;
+            public CompressionType Compression;
         }
 
         private static readonly string testDir = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "lanrilor-" + Guid.NewGuid().ToString("N"));
-
-        public LanrilorTests()
-        {
-            Directory.CreateDirectory(dir);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
 
         // 2-bit dots, never blank above line 384 and blank from there on.
         private static int Pixel(int color, int x, int y)
@@ -69,21 +59,20 @@ namespace VeltaDex.Tests
                 fs.Write(bytes, 0, bytes.Length);
                 preview.WriteTo(fs);
             }
-            long offset = header.Length + preview.Length;
             foreach (Layer layer in layers)
             {
-                offset += WriteImage(path, offset, layer.Colors, 2, layer, (c, x, y) => Pixel(c, x, y));
+                WriteImage(path, new FileInfo(path).Length, layer.Colors, 2, layer, (c, x, y) => Pixel(c, x, y));
             }
             return path;
         }
 
-        // Writes one VELVOVO image at an offset: the header first, then the lines once the file,
-        // opened again, knows its line length. Returns the image's size.
-        private static long WriteImage(string path, long offset, string[] colors, int bpp, Layer layer, Func<int, int, int, int> pixel)
+        // Writes one VELVOVO image at an offset: the header, then its lines.
+        private static void WriteImage(string path, long offset, string[] colors, int bpp, Layer layer, Func<int, int, int, int> pixel)
         {
             VELVOVOFile3 file = new VELVOVOFile3(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, new ColorMap(colors), offset);
             file.OpenNoRead();
             file.Version = 8;
+            file.Compression = layer.Compression;
             file.BitsPerPixel = bpp;
             file.HorizontalDots = layer.Width;
             file.VerticalDots = layer.Height;
@@ -91,10 +80,6 @@ namespace VeltaDex.Tests
             file.PrintModePasses = layer.Passes;
             file.PrintModeDirection = layer.Direction;
             file.WriteHeaderToFile();
-            file.Dispose();
-
-            file = new VELVOVOFile3(path, FileMode.Open, FileAccess.ReadWrite, offset);
-            Assert.True(file.Open());
             for (int y = 0; y < layer.Height; y++)
             {
                 byte[][] lines = new byte[colors.Length][];
@@ -110,9 +95,7 @@ namespace VeltaDex.Tests
                 line.FillLine(path, y, file.ColorMap, ref lines);
                 file.WriteLine(y, line);
             }
-            long size = (long)file.ImageSizeBytes;
             file.Dispose();
-            return size;
         }
 
         // A copy of the host in its own folder, with the shipped XML files named in xmlFiles.
@@ -214,7 +197,7 @@ namespace VeltaDex.Tests
         [Fact]
         public void HostTurnsTwoLayerJobIntoBlocks()
         {
-            Layer underbase = new Layer { Colors = new[] { "white" }, Dpi = 300, Height = 400, Passes = 2 };
+            Layer underbase = new Layer { Colors = new[] { "white" }, Dpi = 300, Height = 400, Passes = 2, Compression = CompressionType.PACKBITS };
             Layer colors = new Layer { Colors = new[] { "cyan", "magenta" }, Dpi = 600, Height = 400, Passes = 4, Direction = PrintDirection.Bidirectional };
             string output = RunHost(testDir, WriteJob("Job", underbase, colors));
 

@@ -339,13 +339,11 @@ namespace VeltaDex.GUIControls
         {
             NumberFormatInfo numberFormat = CultureInfo.CurrentCulture.NumberFormat;
 
-            // Null or empty text is treated as invalid and returns false.
-            if( numericString != null && numericString.Length > 0 ) {
+            // Null, empty or blank text is treated as invalid and returns false.
+            if( numericString != null && numericString.Trim().Length > 0 ) {
 
                 string tempNumericString = numericString.Trim();
 
-                // If trimmed text is empty, as with "   ", this index throws
-                // IndexOutOfRangeException.
                 if( tempNumericString[ 0 ].ToString() == numberFormat.NegativeSign ) { // Remove sign at front, if present
                     tempNumericString = tempNumericString.Substring( 1 );
                 }

@@ -23,10 +23,9 @@ namespace VeltaDex.GUIControls
         /// <param name="filePath"></param>
         public override void OnFileNameChanged(string filePath)
         {
-            // The path is lowercased so the extension checks below match regardless of case; this
-            // lowered path is also what the file classes are opened with.
-            filePath = filePath.ToLower();
-            if (filePath.EndsWith(".velvovo") || filePath.EndsWith(".ism")||filePath.EndsWith(".ajp"))
+            // The path is lowercased only for the extension checks; the files are opened by the path as chosen.
+            string lowerPath = filePath.ToLower();
+            if (lowerPath.EndsWith(".velvovo") || lowerPath.EndsWith(".ism")||lowerPath.EndsWith(".ajp"))
             {
                 // The previous bitmap is released before a new file is read so that repeated
                 // selections do not pile up undisposed images.
@@ -34,7 +33,7 @@ namespace VeltaDex.GUIControls
                     pbxPreview.Image.Dispose();
                 try
                 {
-                    if (filePath.EndsWith(".velvovo"))
+                    if (lowerPath.EndsWith(".velvovo"))
                     {
                         VELVOVOFile3 f = new VELVOVOFile3(filePath, FileMode.Open, FileAccess.Read);
                         f.Open();

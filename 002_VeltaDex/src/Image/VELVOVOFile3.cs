@@ -142,6 +142,14 @@ namespace VeltaDex.Image
                 reader.Close();
             }
             imageSizeBytes = (ulong)(headerSize + previewBlockSize) + (ulong)(hBytesPerLine * vDots) * (ulong)colorMap.NumberOfColors;
+            if (version > 7d && compression == CompressionType.PACKBITS)
+            {
+                // A compressed layer ends where its last line ends: the last entry of its line-end table.
+                byte[] lastLineEnd = new byte[8];
+                velvovoStream.Seek(startOffset + headerSize + previewBlockSize + (vDots - 1L) * 8L, SeekOrigin.Begin);
+                velvovoStream.Read(lastLineEnd, 0, 8);
+                imageSizeBytes = (ulong)(BitConverter.ToInt64(lastLineEnd, 0) - startOffset);
+            }
             return result;
         }
 
@@ -348,6 +356,9 @@ namespace VeltaDex.Image
             {
                 return base.WriteHeaderToFile();
             }
+            pixelsPerByte = (int)(8d / bpp);
+            hBytesPerLine = (hDots + pixelsPerByte - 1L) / pixelsPerByte;
+            imageSizeBytes = (ulong)(headerSize + previewBlockSize) + (ulong)(hBytesPerLine * vDots) * (ulong)colorMap.NumberOfColors;
             // Clear the whole header block before writing it.
             velvovoStream.Seek(startOffset, SeekOrigin.Begin);
             for (int index = 0; index < headerSize; index++)
@@ -373,15 +384,15 @@ namespace VeltaDex.Image
             }
             headerWriter.WriteElementString("hdots", hDots.ToString());
             headerWriter.WriteElementString("vdots", vDots.ToString());
-            headerWriter.WriteElementString("hdpi", hDpi.ToString());
-            headerWriter.WriteElementString("vdpi", vDpi.ToString());
-            headerWriter.WriteElementString("xoffset", xOffset.ToString());
-            headerWriter.WriteElementString("yoffset", yOffset.ToString());
+            headerWriter.WriteElementString("hdpi", XmlConvert.ToString(hDpi));
+            headerWriter.WriteElementString("vdpi", XmlConvert.ToString(vDpi));
+            headerWriter.WriteElementString("xoffset", XmlConvert.ToString(xOffset));
+            headerWriter.WriteElementString("yoffset", XmlConvert.ToString(yOffset));
             headerWriter.WriteStartElement("copies");
             headerWriter.WriteElementString("hcopies", hCopies.ToString());
             headerWriter.WriteElementString("vcopies", vCopies.ToString());
-            headerWriter.WriteElementString("hcopygap", hCopyGap.ToString());
-            headerWriter.WriteElementString("vcopygap", vCopyGap.ToString());
+            headerWriter.WriteElementString("hcopygap", XmlConvert.ToString(hCopyGap));
+            headerWriter.WriteElementString("vcopygap", XmlConvert.ToString(vCopyGap));
             headerWriter.WriteEndElement();
             headerWriter.WriteElementString("bitsperpixel", bpp.ToString());
             headerWriter.WriteStartElement("colormap");
@@ -392,8 +403,8 @@ namespace VeltaDex.Image
             headerWriter.WriteEndElement();
             headerWriter.WriteStartElement("printmode");
             headerWriter.WriteElementString("passes", printModePasses.ToString());
-            headerWriter.WriteElementString("hdpi", printModeHDpi.ToString());
-            headerWriter.WriteElementString("vdpi", printModeVDpi.ToString());
+            headerWriter.WriteElementString("hdpi", XmlConvert.ToString(printModeHDpi));
+            headerWriter.WriteElementString("vdpi", XmlConvert.ToString(printModeVDpi));
             if (printModeDirection == PrintDirection.Unidirectional)
             {
                 headerWriter.WriteElementString("direction", "unidirectional");
@@ -405,9 +416,9 @@ namespace VeltaDex.Image
             headerWriter.WriteElementString("interleave", printModeInterleave.ToString());
             headerWriter.WriteEndElement();
             headerWriter.WriteStartElement("media");
-            headerWriter.WriteElementString("mediawidth", mediaWidth.ToString());
-            headerWriter.WriteElementString("mediaheight", mediaHeight.ToString());
-            headerWriter.WriteElementString("mediathickness", mediaThickness.ToString());
+            headerWriter.WriteElementString("mediawidth", XmlConvert.ToString(mediaWidth));
+            headerWriter.WriteElementString("mediaheight", XmlConvert.ToString(mediaHeight));
+            headerWriter.WriteElementString("mediathickness", XmlConvert.ToString(mediaThickness));
             headerWriter.WriteEndElement();
             headerWriter.WriteElementString("testprint", XmlConvert.ToString(testPrint));
             headerWriter.WriteElementString("previewsize", previewBlockSize.ToString());
@@ -508,7 +519,7 @@ namespace VeltaDex.Image
                 velvovoStream.Seek(lineStart, SeekOrigin.Begin);
                 buffer = new byte[bytesRead];
                 bytesRead = fileIn.Read(buffer, 0, bytesRead);
-                decoded = new byte[max_wcount * colorMap.NumberOfColors];
+                decoded = new byte[hBytesPerLine * colorMap.NumberOfColors];
                 if (compression == CompressionType.PACKBITS)
                 {
                     PackbitsCompression.Decode(decoded, 0, decoded.Length, buffer, bytesRead);

@@ -325,6 +325,7 @@ namespace VeltaDex.Image
                 fs.Seek(currentOffset, SeekOrigin.Begin);
             }
             fs.Close();
+            imageCount = layerList.Count;
 
             return layerList;
         }

@@ -61,14 +61,15 @@ namespace VeltaDex.Tests
             }
             foreach (Layer layer in layers)
             {
-                WriteImage(path, new FileInfo(path).Length, layer.Colors, 2, layer, (c, x, y) => Pixel(c, x, y));
+                WriteImage(path, layer.Colors, 2, layer, (c, x, y) => Pixel(c, x, y));
             }
             return path;
         }
 
-        // Writes one VELVOVO image at an offset: the header, then its lines.
-        private static void WriteImage(string path, long offset, string[] colors, int bpp, Layer layer, Func<int, int, int, int> pixel)
+        // Writes one VELVOVO image at the end of the file: the header, then its lines.
+        private static void WriteImage(string path, string[] colors, int bpp, Layer layer, Func<int, int, int, int> pixel)
         {
+            long offset = File.Exists(path) ? new FileInfo(path).Length : 0L;
             VELVOVOFile3 file = new VELVOVOFile3(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, new ColorMap(colors), offset);
             file.OpenNoRead();
             file.Version = 8;
@@ -282,7 +283,7 @@ namespace VeltaDex.Tests
             // 4 lines each, the first printing even columns, the second odd ones.
             string host = CopyHost("PrintModes.xml", "HeadsConfiguration.xml");
             Layer mask = new Layer { Width = 40, Height = 8, Dpi = 300 };
-            WriteImage(Path.Combine(host, "mask_2passes.velvovo"), 0, new[] { "cyan" }, 1, mask, (c, x, y) => (x + y / 4) % 2 == 0 ? 1 : 0);
+            WriteImage(Path.Combine(host, "mask_2passes.velvovo"), new[] { "cyan" }, 1, mask, (c, x, y) => (x + y / 4) % 2 == 0 ? 1 : 0);
             Layer layer = new Layer { Colors = new[] { "cyan" }, Dpi = 300, Height = 200, Passes = 4 };
             RunHost(host, WriteJob("Job", layer));
 

@@ -256,6 +256,23 @@ namespace VeltaDex.Tests
             List<KeyValuePair<BLOCK_TYPE, byte[]>> blocks = ReadBlocks();
             Assert.Equal("Café", Xml(blocks[0].Value).SelectSingleNode("//ImageName").InnerText);
             Assert.Equal(new[] { BLOCK_TYPE.PRINT_SETTINGS, BLOCK_TYPE.IMAGE_PREVIEW, BLOCK_TYPE.LAYER_SETTINGS }, blocks.Skip(1).Take(3).Select(b => b.Key).ToArray());
+
+            // A name with an ampersand and angle brackets keeps the user settings well-formed.
+            RunHost(testDir, WriteJob("Salt &amp; Pepper &lt;2&gt;", new Layer { Colors = new[] { "black" }, Dpi = 600, Height = 10, Passes = 4 }));
+            Assert.Equal("Salt & Pepper <2>", Xml(ReadBlocks()[0].Value).SelectSingleNode("//ImageName").InnerText);
+        }
+
+        [Fact]
+        public void NewWaveformRebuildsTheSwathHeader()
+        {
+            // After the fixed 7 bytes the header carries the waveform: word count doubled, address,
+            // then each word low byte first.
+            RicohPrinthead head = new RicohPrinthead(3, "cyan", "cyan", new VeltaDex.Head.DatumLocation(), 90, 3);
+            head.LoadHeaderWithWaveform = true;
+            head.LoadWaveform(new ushort[] { 0x0102 });
+            Assert.Equal(new byte[] { 2, 3, 0x02, 0x01 }, head.GetHeadSwathHeader().Skip(7).ToArray());
+            head.LoadWaveform(new ushort[] { 0x0304 });
+            Assert.Equal(new byte[] { 2, 3, 0x04, 0x03 }, head.GetHeadSwathHeader().Skip(7).ToArray());
         }
 
         [Fact]

@@ -108,8 +108,8 @@ namespace Lanrilor
 
         public override List<byte> GetHeadSwathHeader()
         {
-            // The cached header is reused until FireInterval, FireStartCount or
-            // LoadHeaderWithWaveform changes; only those setters mark it for rebuild.
+            // The cached header is reused until FireInterval, FireStartCount,
+            // LoadHeaderWithWaveform or the waveform changes; only those mark it for rebuild.
             if (this.needRebuildHeader)
             {
                 this.BuildSwathHeader();
@@ -121,6 +121,7 @@ namespace Lanrilor
         {
             // This stores a copy, so later changes to the caller's array are not seen.
             this.waveForm = (ushort[])waveform.Clone();
+            this.needRebuildHeader = true;
         }
         /// <summary>
         /// This adds one line per nozzle, taken from that nozzle's image row for ColorToUse. A line

@@ -73,7 +73,7 @@ namespace Lanrilor
             XmlReader xmlReader;
             XmlReaderSettings xmlReaderSettings = new XmlReaderSettings();
 
-            System.IO.FileStream fsPrintModeFile;
+            System.IO.FileStream fsPrintModeFile = null;
 
             String exePath = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
             String printModesPath = exePath + @"\PrintModes.xml";
@@ -114,6 +114,10 @@ namespace Lanrilor
             }
             catch (Exception ex)
             {
+                if (fsPrintModeFile != null)
+                {
+                    fsPrintModeFile.Close();
+                }
                 // Any failure while opening or parsing is rethrown as a plain Exception that keeps
                 // only the inner message.
                 throw new Exception("Print mode paring error - " + ex.Message);
@@ -183,7 +187,11 @@ namespace Lanrilor
                     // Transfer Block
 
                     packet.Flush();
-                    TransferData(packet_stm.ToArray(), (int)packet_stm.Length);
+                    if (!TransferData(packet_stm.ToArray(), (int)packet_stm.Length))
+                    {
+                        ism.Dispose();
+                        return false;
+                    }
                     // The writer is rewound and the stream truncated so the next block starts at
                     // offset 0 and no earlier data is sent again.
                     packet.Seek(0, SeekOrigin.Begin);
@@ -318,7 +326,14 @@ namespace Lanrilor
                                 // Transfer Block
 
                                 packet.Flush();
-                                TransferData(packet_stm.ToArray(), (int)packet_stm.Length);
+                                if (!TransferData(packet_stm.ToArray(), (int)packet_stm.Length))
+                                {
+                                    if (phaseMask != null)
+                                    {
+                                        phaseMask.Close();
+                                    }
+                                    return false;
+                                }
                                 packet.Seek(0, SeekOrigin.Begin);
                                 packet_stm.SetLength(0);
                                 
@@ -427,6 +442,7 @@ namespace Lanrilor
                 }
                 else
                 {
+                    maskFile.Dispose();
                     throw new Exception("Failed to open mask file " + maskFileName);
                 }
                 
@@ -588,9 +604,8 @@ namespace Lanrilor
             StringBuilder retSTB = new StringBuilder();
 
             retSTB.Append("<UserSettings>");
-            retSTB.Append("<ImageName>" + ismfile.ImageName + "</ImageName>");
-            // These values are concatenated with the current culture's formatting, unlike the
-            // invariant-formatted fields around them.
+            retSTB.Append("<ImageName>" + System.Security.SecurityElement.Escape(ismfile.ImageName) + "</ImageName>");
+            // These values are fixed words and digits, so they read the same in any culture.
             retSTB.Append("<Quality>" + ismfile.Quality + "</Quality>");
             retSTB.Append("<WhiteDensity>" + ismfile.WhiteDensity + "</WhiteDensity>");
             retSTB.Append("<XScale>" + ismfile.XScale + "</XScale>");

@@ -129,6 +129,30 @@ namespace VeltaDex.Tests
             });
         }
 
+        [Fact]
+        public void DataGraphPaintsPanelNarrowerThanLabels()
+        {
+            Exception error = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    DataGraph graph = ShowGraph(50);
+                    graph.AddPen("pen", 0, 10, Color.Red);
+                    Control panel = graph.Controls.Find("graphPanel", true)[0];
+                    panel.Width = 20;
+                    panel.Refresh();
+                    graph.ParentForm.Close();
+                }
+                catch (Exception e) { error = e; }
+            });
+            thread.IsBackground = true;
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(10000), "painting hangs");
+            Assert.Null(error);
+        }
+
         // Double-clicks sample 0 with an RMS length of 2 and returns the pens' statistics
         static string[] ClickStatistics(DataGraph graph)
         {
@@ -268,6 +292,7 @@ namespace VeltaDex.Tests
         public void PasswordHashIsBase64Sha1()
         {
             Assert.Equal("W6ph5Mm5Pz8GgiULbPgzG37mj9g=", SecurityUtils.GetSHA1Base64HashString("password"));
+            Assert.NotEqual(SecurityUtils.GetSHA1Base64HashString("caf\u00e9"), SecurityUtils.GetSHA1Base64HashString("caf\u00e8"));
         }
 
         [Fact]

@@ -149,8 +149,8 @@ namespace VeltaDex.GUIControls
             pen1.DashStyle = DashStyle.Dot;
 
             // Vertical lines are drawn every xGridSampleCount samples until the right edge is
-            // reached.
-            for (i = 1; (int)(labelWidth + i * xGridSampleCount * x_unit + .5) < rect.Width; i++)
+            // reached. A panel no wider than the labels has no plot area, so none are drawn.
+            for (i = 1; x_unit > 0 && labelWidth + i * xGridSampleCount * x_unit + .5 < rect.Width; i++)
             {
                 x = (int)(labelWidth + i * xGridSampleCount * x_unit + .5);
                 g.DrawLine(pen1, x, 0, x, rect.Height);
@@ -254,6 +254,8 @@ namespace VeltaDex.GUIControls
                         }
                     }
 
+                    b.Dispose();
+                    p.Dispose();
                 }
             }
         }

@@ -31,11 +31,13 @@ namespace VeltaDex.GUIControls
                 // selections do not pile up undisposed images.
                 if (pbxPreview.Image != null)
                     pbxPreview.Image.Dispose();
+                VELVOVOFile3 f = null;
+                VELVOVOMultifile mf = null;
                 try
                 {
                     if (lowerPath.EndsWith(".velvovo"))
                     {
-                        VELVOVOFile3 f = new VELVOVOFile3(filePath, FileMode.Open, FileAccess.Read);
+                        f = new VELVOVOFile3(filePath, FileMode.Open, FileAccess.Read);
                         f.Open();
                         pbxPreview.Image = f.Preview;
                         bppValue.Text = f.BitsPerPixel.ToString();
@@ -52,7 +54,7 @@ namespace VeltaDex.GUIControls
                     }
                     else
                     {
-                        VELVOVOMultifile mf = new VELVOVOMultifile(filePath);
+                        mf = new VELVOVOMultifile(filePath);
                         mf.Open();
                         // The global preview is cloned because the multifile is disposed below,
                         // and the picture box then owns the copy, which is disposed on the next
@@ -76,14 +78,18 @@ namespace VeltaDex.GUIControls
                         mf.Dispose();
                         // Each layer returned by the multifile is disposed separately after the
                         // multifile itself.
-                        foreach (VELVOVOFile3 f in layers)
-                            f.Dispose();
+                        foreach (VELVOVOFile3 layer in layers)
+                            layer.Dispose();
                     }
                 }
                 catch (Exception)
                 {
-                    // Any failure while reading clears every field, so the panel never mixes
-                    // values from the old file and the new one.
+                    // Any failure while reading releases the file and clears every field, so the
+                    // panel never mixes values from the old file and the new one.
+                    if (f != null)
+                        f.Dispose();
+                    if (mf != null)
+                        mf.Dispose();
                     if (pbxPreview.Image != null)
                         pbxPreview.Image.Dispose();
                     pbxPreview.Image = null;

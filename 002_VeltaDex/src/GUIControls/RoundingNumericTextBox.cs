@@ -47,13 +47,18 @@ namespace VeltaDex.GUIControls
 						this.roundedValue = Math.Round(this.numericValue, this.decimalPlaces);
 						
 						// But if the rounding pushes the value outside the acceptable range,
-						// we truncate it instead.
+						// we round the raw value toward the range instead.
 						if(this.roundedValue > this.maximum)
 						{
 							// Example: maximum 2.345, two places: 2.345 rounds to 2.35, which is
-							// above maximum, so the raw value is truncated to 2.34.
+							// above maximum, so the raw value is rounded down to 2.34.
 							double power = Math.Pow(10, this.decimalPlaces);
-							this.roundedValue = Math.Truncate(this.numericValue * power) / power;
+							this.roundedValue = Math.Floor(this.numericValue * power) / power;
+						}
+						else if(this.roundedValue < this.minimum)
+						{
+							double power = Math.Pow(10, this.decimalPlaces);
+							this.roundedValue = Math.Ceiling(this.numericValue * power) / power;
 						}
 					}
 					else

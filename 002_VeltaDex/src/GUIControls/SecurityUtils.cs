@@ -60,7 +60,7 @@ namespace VeltaDex.GUIControls
     public static string GetSHA1Base64HashString(string plainText)
     {
         SHA1Managed hash = new SHA1Managed();
-        byte[] passwordByteArray = Encoding.ASCII.GetBytes(plainText);
+        byte[] passwordByteArray = Encoding.UTF8.GetBytes(plainText);
         byte[] hashedBytes = hash.ComputeHash(passwordByteArray);
         StringBuilder sb = new StringBuilder();
  

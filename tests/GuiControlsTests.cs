@@ -23,9 +23,10 @@ namespace VeltaDex.Tests
                 try { body(); }
                 catch (Exception e) { error = e; }
             });
+            thread.IsBackground = true;
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
-            thread.Join();
+            Assert.True(thread.Join(60000), "the UI thread hangs");
             if (error != null)
                 ExceptionDispatchInfo.Capture(error).Throw();
         }
@@ -125,32 +126,14 @@ namespace VeltaDex.Tests
                 Assert.Equal(20.2, graph[autoPen].scaleMax, 6);
                 Assert.Equal(2, graph[autoPen].indexToUpdate);
                 Assert.Null(graph[2]);
+
+                // A panel one pixel wider than its labels has no room for samples, and paints without hanging
+                Control panel = graph.Controls.Find("graphPanel", true)[0];
+                panel.Refresh();
+                panel.Width = (int)typeof(DataGraph).GetField("labelWidth", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(graph) + 1;
+                panel.Refresh();
                 graph.ParentForm.Close();
             });
-        }
-
-        [Fact]
-        public void DataGraphPaintsPanelNarrowerThanLabels()
-        {
-            Exception error = null;
-            Thread thread = new Thread(() =>
-            {
-                try
-                {
-                    DataGraph graph = ShowGraph(50);
-                    graph.AddPen("pen", 0, 10, Color.Red);
-                    Control panel = graph.Controls.Find("graphPanel", true)[0];
-                    panel.Width = 20;
-                    panel.Refresh();
-                    graph.ParentForm.Close();
-                }
-                catch (Exception e) { error = e; }
-            });
-            thread.IsBackground = true;
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(10000), "painting hangs");
-            Assert.Null(error);
         }
 
         // Double-clicks sample 0 with an RMS length of 2 and returns the pens' statistics

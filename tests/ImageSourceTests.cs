@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using VeltaDex.Image;
 using Xunit;
 
@@ -57,6 +58,11 @@ namespace VeltaDex.Tests
             // 1-bit pixels 1010 0101 become 2-bit 11 00 11 00 | 00 11 00 11.
             Assert.Equal(new byte[] { 0xCC, 0x33 }, Read(sources[4], 0));
             Assert.Equal(2, sources[4].BitsPerPixel);
+            Assert.Equal(new[] { 1UL, sources[0].SourceSizeBytes }, new[] { (ulong)sources[3].BitsPerPixel, sources[3].SourceSizeBytes });
+            ImageLine line;
+            ImageLineSource merged = new SourceMergingImageLineSource(new ReversedImageLineSource(Source(path)), Source(Layer(new[] { "yellow" }, yellow)));
+            Assert.True(merged.Open());
+            Assert.False(merged.ReadLine(4, out line));
         }
 
         [Fact]
@@ -86,6 +92,44 @@ namespace VeltaDex.Tests
             phases.Close();
         }
 
+        /// <summary>
+        /// Holds the first read of line 2 until the gate opens.
+        /// </summary>
+        private class GatedSource : VELVOVOFileImageLineSource
+        {
+            public readonly ManualResetEventSlim Reached = new ManualResetEventSlim(), Gate = new ManualResetEventSlim();
+
+            public GatedSource(string path) : base(path, false) { }
+
+            public override bool ReadNextLine(out ImageLine imageLine)
+            {
+                if (lineIndex == 2 && !Reached.IsSet)
+                {
+                    Reached.Set();
+                    Gate.Wait(5000);
+                }
+                return base.ReadNextLine(out imageLine);
+            }
+        }
+
+        [Fact]
+        public void RetiringDuringABackgroundFillWaitsForIt()
+        {
+            byte[][][] lines = TestImages.Data(8, 1, 2, 0);
+            GatedSource source = new GatedSource(Layer(Cyan, lines));
+            ImageCache cache = new ImageCache(4);
+            Assert.True(cache.SetDataSource(source));
+            cache.BeginCacheLines(0);
+            Assert.True(source.Reached.Wait(5000));
+            Thread retire = new Thread(() => cache.RetireLines(3));
+            retire.Start();
+            Thread.Sleep(200);
+            source.Gate.Set();
+            cache.EndCacheLines();
+            retire.Join();
+            Assert.Equal(Enumerable.Range(3, 4).Select(i => lines[i][0]), Cached(cache, 4));
+        }
+
         [Fact]
         public void MaskSourceOverAnOpenedFileWrapsAround()
         {
@@ -104,6 +148,7 @@ namespace VeltaDex.Tests
             Assert.Equal(3, line.LineLength);
             line.InsertLine(TestImages.Line(Cyan, new[] { new byte[] { 9 } }), 3, 1);
             Assert.Equal(4, line.LineLength);
+            Assert.Equal(2, line.GetLineFragment(1, 2).LineLength);
             ColorLine missing = new ColorLine("magenta", new byte[] { 7 });
             line.GetColorLine(missing, "magenta");
             Assert.Equal(new byte[4], missing.LineData);
@@ -133,6 +178,13 @@ namespace VeltaDex.Tests
             Assert.True(stitched.Open());
             Assert.Equal(4L, stitched.VerticalDots);
             Assert.Equal(new[] { last, last }, Read(stitched, -4));
+
+            // An in-memory source with no file, its copy after a one-line gap.
+            source = new StitchingSourceInfo { ImagePath = "reversed", ImageSource = new ReversedImageLineSource(Source(path)), VerticalCopies = 1, VerticalCopyGap = 0.25, VerticalGapDPI = 4 };
+            stitched = new VELVOVOFileStitchingImageLineSource(source, 8d);
+            Assert.True(stitched.Open());
+            Assert.Equal(new byte[1], Read(stitched, -3));
+            Assert.Equal(new[] { last }, Read(stitched, -1));
         }
 
         [Fact]

@@ -36,12 +36,18 @@ namespace VeltaDex.Image
                 bz.width = (int)velvovo.LineLengthBytes;
                 bz.height = (int)velvovo.VerticalDots;
                 bz.lines = new ColorLine[bz.height];
-                while (velvovo.ReadNextLine(out sourceLine))
+                try
                 {
-                    ColorLine cl = sourceLine[color];
-                    bz.lines[lineIndex++] = cl;
+                    while (velvovo.ReadNextLine(out sourceLine))
+                    {
+                        ColorLine cl = sourceLine[color];
+                        bz.lines[lineIndex++] = cl;
+                    }
                 }
-                velvovo.Dispose();
+                finally
+                {
+                    velvovo.Dispose();
+                }
                 // Start and end positions form an inclusive range that covers every line by
                 // default.
                 bz.startPos = 0;

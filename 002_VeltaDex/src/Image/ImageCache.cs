@@ -63,27 +63,31 @@ namespace VeltaDex.Image
 			}
 		}
 		/// <summary>
-		/// Drops the oldest numLines lines and tops the cache up again while a data source is set.
+		/// Drops the oldest numLines lines and tops the cache up again while a data source is set,
+		/// under the same lock as a background fill.
 		/// </summary>
 		public virtual void RetireLines(Int32 numLines)
 		{
 			if(numLines > 0)
 			{
-                // Asking to retire more lines than are cached empties the list instead of
-                // letting RemoveRange throw.
-                if (imageLineList.Count < numLines)
-                {
-                    imageLineList.Clear();
-                }
-                else
-                {
-                    imageLineList.RemoveRange(0, numLines);
-                }
-				if(dataSrc != null)
+				lock (cacheSyncLock)
 				{
-					// Refill without gap padding, since padding belongs only at the front of an
-					// image.
-					CacheLines(0);
+                    // Asking to retire more lines than are cached empties the list instead of
+                    // letting RemoveRange throw.
+                    if (imageLineList.Count < numLines)
+                    {
+                        imageLineList.Clear();
+                    }
+                    else
+                    {
+                        imageLineList.RemoveRange(0, numLines);
+                    }
+					if(dataSrc != null)
+					{
+						// Refill without gap padding, since padding belongs only at the front of an
+						// image.
+						CacheLines(0);
+					}
 				}
 			}
 		}

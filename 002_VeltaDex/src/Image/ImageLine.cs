@@ -271,6 +271,7 @@ namespace VeltaDex.Image
             {
                 newLine.lineData.Add(lineData[index].GetLineFragment(offset, length));
             }
+            newLine.lineLengthInBytes = length;
             return newLine;
         }
 

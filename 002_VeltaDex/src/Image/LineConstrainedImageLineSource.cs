@@ -68,11 +68,15 @@ namespace VeltaDex.Image
                 hDots = lineSource.HorizontalDots;
                 vDots = lineSource.VerticalDots;
                 hBytes = (int)lineSource.LineLengthBytes;
+                bpp = lineSource.BitsPerPixel;
+                sourceSizeBytes = lineSource.SourceSizeBytes;
+                preview = lineSource.Preview;
+                opened = true;
             }
             return val;
         }
 
-        public override void Dispose() { lineSource.Dispose(); }
+        public override void Dispose() { lineSource.Dispose(); opened = false; }
 
         public override bool ReadLine(int lineNumber, out ImageLine imageLine)
         {

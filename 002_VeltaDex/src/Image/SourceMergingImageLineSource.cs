@@ -84,6 +84,11 @@ namespace VeltaDex.Image
                 val = false;
             if (!second.ReadLine(lineNumber, out line2))
                 val = false;
+            if (!val)
+            {
+                imageLine = null;
+                return false;
+            }
 
             imageLine =  MergeImageLines(line1, line2);
             imageLine.LineNumber = lineNumber;            

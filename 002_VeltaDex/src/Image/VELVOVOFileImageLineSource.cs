@@ -83,6 +83,7 @@ namespace VeltaDex.Image
 
                 if (!sourceFile.IsValid())
                 {
+                    sourceFile.Dispose();
                     opened = false;
                     return false;
                 }
@@ -105,6 +106,7 @@ namespace VeltaDex.Image
                 return false;
             }
 
+            opened = true;
             return true;            
         }
 
@@ -179,7 +181,7 @@ namespace VeltaDex.Image
             else 
                 if (!isMaskFile) //if this is not a mask file and the read is off the end of the current header descriptor, this is also an error
                 {
-                    if (lineIndex > sourceFile.VerticalDots || lineIndex < 0)
+                    if (lineIndex >= sourceFile.VerticalDots || lineIndex < 0)
                         return false;
                 }
 

@@ -354,7 +354,7 @@ namespace VeltaDex.Image
             {
                 if (!this.sources.ContainsKey(imageInfo.ImagePath))
                 {                    
-                    if (File.Exists(imageInfo.ImagePath))
+                    if (imageInfo.ImageSource != null || File.Exists(imageInfo.ImagePath))
                     {
                         if (imageInfo.ImageSource == null)
                             this.sources.Add(imageInfo.ImagePath, new VELVOVOFileImageLineSource(imageInfo.ImageFile, false));
@@ -456,7 +456,8 @@ namespace VeltaDex.Image
             for (int i = 0; i < lines.Count; i++)
             {
                 SingleSourceInfo info = individualImages[i];
-                stitchResult.InsertLine(lines[i], (int)info.LeftByteEdge, lines[i].LineLength);
+                if (lines[i] != null)
+                    stitchResult.InsertLine(lines[i], (int)info.LeftByteEdge, lines[i].LineLength);
             }
 
             stitchResult.LineNumber = this.lineIndex;

@@ -4,6 +4,7 @@
 // program threads 0..3 (XQ #label,n starts a label of the downloaded program, HX n halts; MG _HXn),
 // digital outputs wired back to the inputs of the same number (SB n, CB n; MG @IN[n]), BP and RS.
 // Replies end with the ':' prompt; a failing command ends them with ":?code text." instead.
+// Only controller 1 opens.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,6 +29,8 @@ namespace Galil
 
         public void apiOpen(int controller, IntPtr window)
         {
+            if (controller != 1)
+                throw new DMCException("No controller " + controller);
             open = true;
         }
 

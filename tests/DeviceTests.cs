@@ -20,7 +20,7 @@ namespace VeltaDex.Tests
     {
         private class Motion : BaseDMCMotion
         {
-            public Motion() { InitController(1); }
+            public Motion(int controller = 1) { InitController(controller); }
             public string Send(string message) { return SendMessage(message); }
             public void Set(string name, double value) { SetVariable(name, value); }
             public double Query(string name) { return QueryVariable(name); }
@@ -59,6 +59,7 @@ namespace VeltaDex.Tests
                 motion.WaitForThread(1, TimeSpan.FromMilliseconds(30));
             }
             File.Delete(program);
+            Assert.Throws<DMCMotionException>(() => new Motion(2));
         }
 
         [Fact]

@@ -100,6 +100,33 @@ namespace VeltaDex.Tests
             Assert.False(chunk.Read());
             Assert.True(chunk.EOF);
             Assert.Equal("b", reader.LocalName);
+
+            reader = ReaderOn("<r><a x=\"1\" y=\"2\"/><b/></r>", "a");
+            chunk = new XmlChunkReader(reader);
+            Assert.True(chunk.Read());
+            while (chunk.MoveToNextAttribute())
+            {
+            }
+            Assert.False(chunk.Read());
+            Assert.Equal("b", reader.LocalName);
+        }
+
+        [Fact]
+        public void XmlSerializerReadsEachElementThroughAChunkReader()
+        {
+            XmlReader reader = ReaderOn("<r><SavedItem><Name>a</Name><Value>1</Value></SavedItem><SavedItem><Name>b</Name><Value>2</Value></SavedItem></r>", "SavedItem");
+            System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(SavedItem));
+            List<string> read = new List<string>();
+            Task reading = Task.Run(() =>
+            {
+                while (reader.NodeType == XmlNodeType.Element)
+                {
+                    SavedItem item = (SavedItem)serializer.Deserialize(new XmlChunkReader(reader));
+                    read.Add(item.Name + ":" + item.Value);
+                }
+            });
+            Assert.True(reading.Wait(5000));
+            Assert.Equal(new[] { "a:1", "b:2" }, read);
         }
 
         [Fact]

@@ -171,7 +171,8 @@ namespace VeltaDex.Tests
         {
             TestSpectraHead head = new TestSpectraHead();
             head.SetHeadProperties(600, 180);
-            Assert.Equal(new byte[] { 0x30, 0x01, 42, 6 }, head.GetHeadSwathHeader());
+            // The first two bytes give the 38 bytes of each fire.
+            Assert.Equal(new byte[] { 38, 0, 42, 6 }, head.GetHeadSwathHeader());
 
             head.Fill(9, new byte[] { 0x80 });
             head.MakeHeadLoads();
@@ -241,7 +242,15 @@ namespace VeltaDex.Tests
             Assert.Equal(0xF0, row.Loads[0][249]);
             Assert.Equal(0x03, row.Loads[1][255]);
             Assert.Equal(1, row.Loads[0].LoadData.Count(b => b != 0) + row.Loads[1].LoadData.Count(b => b != 0) - 1);
-            Assert.Equal(new byte[] { 0x13, 0x24, 0, 0xC7, 0x0A, 70, 0, 6 }, row.GetHeadSwathHeader());
+            Assert.Equal(new byte[] { 0x11, 0x24, 0, 0xC7, 0x0A, 70, 0, 6 }, row.GetHeadSwathHeader());
+
+            // A single pass fires forward going forward and backwards coming back; two passes the other way.
+            row.MakeHeadLoads(true);
+            Assert.Equal(0x13, row.GetHeadSwathHeader()[0]);
+            BaseXaar1001HHPrinthead twoPass = new BaseXaar1001HHPrinthead(1, "row", "black", new DatumLocation(), 90, false);
+            twoPass.SetHeadProperties(360, 180, 3);
+            twoPass.MakeHeadLoads(false, 2, 0);
+            Assert.Equal(0x13, twoPass.GetHeadSwathHeader()[0]);
         }
 
         [Fact]

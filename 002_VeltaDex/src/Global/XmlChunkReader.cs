@@ -123,7 +123,9 @@ namespace VeltaDex.Global
     }
     public override bool MoveToNextAttribute()
     {
-      return this.BaseReader.MoveToNextAttribute();
+      return this.ChangeStateIfTrue(
+          this.BaseReader.MoveToNextAttribute(),
+          State.OnAttribute);
     }
     public override XmlNameTable NameTable
     {
@@ -135,7 +137,9 @@ namespace VeltaDex.Global
     }
     public override XmlNodeType NodeType
     {
-      get { return this.BaseReader.NodeType; }
+      // Before the first Read there is no current node, so a consumer that looks for content
+      // reads first.
+      get { return this.state == State.Idle ? XmlNodeType.None : this.BaseReader.NodeType; }
     }
     public override string Prefix
     {

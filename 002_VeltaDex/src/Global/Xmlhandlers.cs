@@ -129,6 +129,10 @@ namespace VeltaDex.Global
       }
       catch
       {
+        //Close the save file so that it can be removed; its writer is not flushed again.
+        if (fileStream != null)
+          fileStream.Close();
+        xmlWriter = null;
         //Remove the save file if it still exists.
         if (File.Exists(saveFile))
           File.Delete(saveFile);
@@ -304,9 +308,9 @@ namespace VeltaDex.Global
     public static void SaveObjectToFile(string fileName, object o)
     {
       // FileMode.Create replaces an existing file. The output includes the XML declaration.
+      string xml = SerializeObjectToConfigXml(o);
       FileStream fs = new FileStream(fileName, FileMode.Create);
       StreamWriter sw = new StreamWriter(fs);
-      string xml = SerializeObjectToConfigXml(o);
       sw.Write(xml);
       sw.Close();
     }

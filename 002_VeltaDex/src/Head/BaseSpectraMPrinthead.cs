@@ -95,7 +95,7 @@ namespace VeltaDex.Head
 		
         protected override void BuildSwathHeader()
         {
-            int fireBytesPerHead = nozzleCount * bpp;
+            int fireBytesPerHead = nozzleCount * bpp / 8;
             swath.Header = new List<byte>();
 
             // The byte count is split little-endian into two bytes; interval and start count are

@@ -394,14 +394,14 @@ namespace VeltaDex.Head
 			// loads so lookupIndex reflects the current interlace.
 			if(lookupTable[lookupIndex].FireABC)
 			{
-				if ( reverse != headReversed )
+				if ( reverse == headReversed )
 					controlByte = 0x11;
 				else
 					controlByte = 0x13;
 			}
 			else
 			{
-				if ( reverse != headReversed )
+				if ( reverse == headReversed )
 					controlByte = 0x13;
 				else
 					controlByte = 0x11;

@@ -230,7 +230,9 @@ namespace VeltaDex.Head
 			string sample_clock;
             byte[] configData = GetConfigurationData(file, out waveform_ID, out sample_clock);
 
-            // If the file could not be read, configData is null and AddRange throws.
+            // If the file could not be read, the error has been shown and null is returned.
+            if (configData == null)
+                return null;
             for (int i=0; i < 2; i++)
             {
                 configSwath.AddRange(configData);

@@ -63,8 +63,8 @@ namespace  VeltaDex.Motion
 
         #region Public methods
         /// <summary>
-        /// Guards all controller traffic. InitController, WaitForMotionComplete and SendMessage
-        /// take it; ResetController, DownloadAndBurnFirmware and Dispose do not.
+        /// Guards all controller traffic. InitController, DownloadAndBurnFirmware,
+        /// WaitForMotionComplete and SendMessage take it; ResetController and Dispose do not.
         /// </summary>
         private object moveSyncLock = new object();
 
@@ -97,8 +97,8 @@ namespace  VeltaDex.Motion
             {
                 if (dmcObj != null)
                 {
-                    // The open is tried twice; a failure on the second attempt is swallowed, so
-                    // the caller gets no signal that the connection was not made.
+                    // The open is tried twice; a failure on the second attempt throws
+                    // DMCMotionException, so the caller knows the connection was not made.
                     try
                     {
                         dmcObj.apiOpen(controllerIndex, (IntPtr)0);
@@ -106,7 +106,7 @@ namespace  VeltaDex.Motion
                     catch 
                     {
                         try { dmcObj.apiOpen(controllerIndex, (IntPtr)0); }
-                        catch { }
+                        catch (Exception e) { throw new DMCMotionException(string.Format("Motion controller {0} could not be opened: {1}", controllerIndex, e.Message)); }
                     }
                 }
             }
@@ -136,8 +136,11 @@ namespace  VeltaDex.Motion
             {
                 // The burn command is sent only after the download call returns without throwing;
                 // any exception from either step becomes a false return.
-                dmcObj.apiDownloadAppProgramFromFile(firmwareFile, "");
-                dmcObj.sCommand("BP;");
+                lock (moveSyncLock)
+                {
+                    dmcObj.apiDownloadAppProgramFromFile(firmwareFile, "");
+                    dmcObj.sCommand("BP;");
+                }
             }
             catch 
             {
@@ -302,9 +305,9 @@ namespace  VeltaDex.Motion
             }
             if (retString == null || retString.Length <= 0 || retString.StartsWith(":\r")) { throw new ArgumentException(string.Format("Motion controller returned an invalid value for '{0}'.", varName)); }
 
-            // Unlike QueryVariable there is no NaN check. An unparseable reply becomes NaN, and
-            // Convert.ToInt64 throws OverflowException on it instead of ArgumentException.
-            long retValue = Convert.ToInt64(ParseStringDouble(retString));
+            double retDouble = ParseStringDouble(retString);
+            if (double.IsNaN(retDouble)) { throw new ArgumentException(string.Format("Motion controller returned an invalid value for '{0}'.", varName)); }
+            long retValue = Convert.ToInt64(retDouble);
             return retValue;
         }
 

@@ -173,6 +173,7 @@ namespace VeltaDex.Tests
             }
             legacy.WriteImagePreview();
             legacy.Dispose();
+            Assert.Equal("VERSION=6\r\nIMAGE=x\r\n", Encoding.ASCII.GetString(File.ReadAllBytes(path), 0, 20));
             VELVOVOFile3 read = Open(path);
             Assert.Equal(6d, read.Version);
             Assert.NotNull(read.Preview);
@@ -181,6 +182,58 @@ namespace VeltaDex.Tests
             Assert.Equal(2, read.ReadLine(1L, "Black", ref buffer, 2L));
             Assert.Equal(cmyk[1][3], buffer);
             read.Dispose();
+        }
+
+        [Fact]
+        public void LowResolutionLegacyLinesAreNarrowedWhenWrittenAndWidenedWhenRead()
+        {
+            // A 180 dpi line of 256 dots; 90, 45, 22 and 12 dpi files keep one dot of every 2, 4, 8 and 16.
+            int[] dpis = { 180, 90, 45, 22, 12 };
+            foreach (bool withPreview in new[] { false, true })
+            {
+                for (int step = 0; step < dpis.Length; step++)
+                {
+                    int factor = 1 << step;
+                    string path = NewPath(".velvovo");
+                    VELVOVOFile file = withPreview ? new VELVOVOFile2(path, FileMode.Create, FileAccess.ReadWrite) : new VELVOVOFile(path, FileMode.Create, FileAccess.ReadWrite);
+                    file.Open();
+                    file.Version = 5d;
+                    file.HorizontalDots = 256 / factor;
+                    file.VerticalDots = 1;
+                    file.DotsPerInch = dpis[step];
+                    file.WriteHeaderToFile();
+                    file.Dispose();
+                    file = withPreview ? new VELVOVOFile2(path, FileMode.Open, FileAccess.ReadWrite) : new VELVOVOFile(path, FileMode.Open, FileAccess.ReadWrite);
+                    Assert.True(file.Open());
+                    byte[][] native = TestImages.Data(1, 4, 32 / factor, 7)[0];
+                    file.WriteLineCompress(0, native.Select(bytes => Widen(bytes, factor)).ToList());
+                    for (int color = 0; color < 4; color++)
+                    {
+                        byte[] line = new byte[32];
+                        file.ReadLine(0L, color, ref line, 32L);
+                        Assert.Equal(Widen(native[color], factor), line);
+                        file.ReadNativeLine(0, color, ref line, 32L);
+                        Assert.Equal(native[color], line);
+                    }
+                    file.Dispose();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Repeats each dot, first dot in the high bit, factor times.
+        /// </summary>
+        private static byte[] Widen(byte[] native, int factor)
+        {
+            byte[] wide = new byte[native.Length * factor];
+            for (int dot = 0; dot < wide.Length * 8; dot++)
+            {
+                if ((native[dot / factor / 8] & (0x80 >> (dot / factor % 8))) != 0)
+                {
+                    wide[dot / 8] |= (byte)(0x80 >> (dot % 8));
+                }
+            }
+            return wide;
         }
 
         [Fact]
@@ -218,7 +271,8 @@ namespace VeltaDex.Tests
             string settings = "<Job><DotSize>2</DotSize><BiDirectional>1</BiDirectional><MediaType>paper</MediaType><ImageBackground>0</ImageBackground>"
                 + "<Resolution><Horiz><Value>600</Value></Horiz><Vert><Value>600</Value></Vert></Resolution><ColorPasses>4</ColorPasses>"
                 + "<NumberOfCopies>3</NumberOfCopies><GenerateUnderbase>0</GenerateUnderbase></Job>";
-            string header = "<header><hinches>4</hinches><vinches>1</vinches><testprint>true</testprint><previewsize>" + preview.Length
+            // A field the reader does not know, and a tag that lowercases differently under a Turkish culture.
+            string header = "<header><creator>RIP</creator><hInches>4</hInches><vinches>1</vinches><testprint>true</testprint><previewsize>" + preview.Length
                 + "</previewsize><extras><PrintSettings>" + settings + "</PrintSettings></extras></header>";
             File.WriteAllBytes(path, Encoding.ASCII.GetBytes(header).Concat(preview.ToArray()).ToArray());
             byte[][][] second = TestImages.Data(3, 2, 4, 9);
@@ -227,7 +281,16 @@ namespace VeltaDex.Tests
             TestImages.WriteLayer(path, CompressionType.NONE, Colors, second);
 
             LanrilorISMFile job = new LanrilorISMFile(path);
-            job.Open();
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("tr-TR");
+            try
+            {
+                job.Open();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             var layers = job.GetLayers<VELVOVOFile3>();
             Assert.Equal(2, layers.Count);
             Assert.Equal(2, job.ImageCount);

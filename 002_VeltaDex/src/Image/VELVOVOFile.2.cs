@@ -407,26 +407,26 @@ namespace VeltaDex.Image
             {
                 outBufs = new List<byte[]>();
                 for (int cnt = 0; cnt < lineBufs.Count; cnt++)
-                    outBufs.Add(new byte[writeBytesPerLine]);
-                switch (DPI)
+                    outBufs.Add(new byte[readBytesPerLine]);
+                switch (xScaleFactor)
                 {
-                    case 180:
+                    case 2:
                         for (int cnt = 0; cnt < lineBufs.Count; cnt++)
                             this.ByteCompressorx2(lineBufs[cnt], outBufs[cnt]);
                         break;
-                    case 90:
+                    case 4:
                         for (int cnt = 0; cnt < lineBufs.Count; cnt++)
                             this.ByteCompressorx4(lineBufs[cnt], outBufs[cnt]);
                         break;
-                    case 45:
+                    case 8:
                         for (int cnt = 0; cnt < lineBufs.Count; cnt++)
                             this.ByteCompressorx8(lineBufs[cnt], outBufs[cnt]);
                         break;
-                    case 22:
+                    case 16:
                         for (int cnt = 0; cnt < lineBufs.Count; cnt++)
                             this.ByteCompressorx16(lineBufs[cnt], outBufs[cnt]);
                         break;
-                    case 12:
+                    case 32:
                         for (int cnt = 0; cnt < lineBufs.Count; cnt++)
                             this.ByteCompressorx32(lineBufs[cnt], outBufs[cnt]);
                         break;

@@ -587,7 +587,7 @@ namespace VeltaDex.Image
                 yScaleFactor = 1;
             }
 
-            imageSizeBytes = (ulong)hDots / 8 * (ulong)vDots * 4;
+            imageSizeBytes = ((ulong)hDots + 7) / 8 * (ulong)vDots * (ulong)colorMap.NumberOfColors;
         }
 
         /// <summary>
@@ -636,7 +636,7 @@ namespace VeltaDex.Image
             header += "B_ENABLE=" + bEnable + "\r\n";
             header += "PRINT_MODE=" + printMode + "\r\n";
 
-            fileOut.Write(header);
+            fileOut.Write(Encoding.ASCII.GetBytes(header));
             fileOut.Flush();
 
             return true;
@@ -904,37 +904,37 @@ namespace VeltaDex.Image
                 }
 
                 #region primary color
-                switch (DPI)
+                switch (xScaleFactor)
                 {
-                    case 180:
+                    case 2:
                         writeConverted = true;
                         for (int i = 0; i < lineBufs.Count; i++)
                         {
                             ByteCompressorx2(lineBufs[i], newBufs[i]);
                         }
                         break;
-                    case 90:
+                    case 4:
                         writeConverted = true;
                         for (int i = 0; i < lineBufs.Count; i++)
                         {
                             ByteCompressorx4(lineBufs[i], newBufs[i]);
                         }
                         break;
-                    case 45:
+                    case 8:
                         writeConverted = true;
                         for (int i = 0; i < lineBufs.Count; i++)
                         {
                             ByteCompressorx8(lineBufs[i], newBufs[i]);
                         }
                         break;
-                    case 22:
+                    case 16:
                         writeConverted = true; 
                         for (int i = 0; i < lineBufs.Count; i++)
                         {
                             ByteCompressorx16(lineBufs[i], newBufs[i]);
                         }
                         break;
-                    case 12:
+                    case 32:
                         writeConverted = true; 
                         for (int i = 0; i < lineBufs.Count; i++)
                         {
@@ -946,6 +946,10 @@ namespace VeltaDex.Image
 
                 // Always write to the end of the file.
                 velvovoStream.Seek(0, System.IO.SeekOrigin.End);
+                while (velvovoStream.Position < headerSize)
+                {
+                    velvovoStream.WriteByte(0);
+                }
 
                 if (writeConverted)
                 {
@@ -1269,7 +1273,7 @@ namespace VeltaDex.Image
                         break;
                     }
 
-                    if ((input[i] & (1 << j)) != 0)
+                    if ((input[i] & (1 << (7 - j))) != 0)
                     {
                         output[index + j] = 0xFF;
                     }
@@ -1299,17 +1303,17 @@ namespace VeltaDex.Image
             {
                 for (int j = 0; j < 8; j++)
                 {
-                    if (index + j >= output.Length)
+                    if (index + 2 * j >= output.Length)
                     {
                         break;
                     }
 
-                    if ((input[i] & (1 << j)) != 0)
+                    if ((input[i] & (1 << (7 - j))) != 0)
                     {
-                        output[index + j] = 0xFF;
-                        if (index + j + 1 < output.Length)
+                        output[index + 2 * j] = 0xFF;
+                        if (index + 2 * j + 1 < output.Length)
                         {
-                            output[index + j + 1] = 0xFF;
+                            output[index + 2 * j + 1] = 0xFF;
                         }
                     }
                 }
@@ -1529,10 +1533,10 @@ namespace VeltaDex.Image
             {
                 for (int j = 0; j < 8; j++)
                 {
-                    if (i + j + 1 < input.Length)
+                    if (i + 2 * j + 1 < input.Length)
                     {
-                        if (((input[i + j] & 0xFF) != 0) ||
-                            ((input[i + j + 1] & 0xFF) != 0))
+                        if (((input[i + 2 * j] & 0xFF) != 0) ||
+                            ((input[i + 2 * j + 1] & 0xFF) != 0))
                         {
                             output[index] += (byte)(1 << (7 - j));
                         }

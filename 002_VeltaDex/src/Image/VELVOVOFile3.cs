@@ -309,7 +309,7 @@ namespace VeltaDex.Image
             colorMap = new ColorMap();
             while (reader.NodeType == XmlNodeType.Element)
             {
-                colorMap.Colors.Add(reader.ReadElementContentAsString().ToLower());
+                colorMap.Colors.Add(reader.ReadElementContentAsString().ToLowerInvariant());
             }
         }
 
@@ -323,7 +323,7 @@ namespace VeltaDex.Image
             this.SetVariableFromHeader<double>(ref printModeVDpi, 180d, navigator.SelectSingleNode("//vdpi"));
             this.SetVariableFromHeader<string>(ref direction, "unidirectional", navigator.SelectSingleNode("//direction"));
             this.SetVariableFromHeader<int>(ref printModeInterleave, 1, navigator.SelectSingleNode("//interleave"));
-            if (direction.ToLower() == "bidirectional")
+            if (direction.ToLowerInvariant() == "bidirectional")
             {
                 printModeDirection = PrintDirection.Bidirectional;
                 return;

@@ -198,7 +198,7 @@ namespace VeltaDex.Image
 
             while (xr.NodeType == XmlNodeType.Element)
             {
-                switch (xr.Name.ToLower())
+                switch (xr.Name.ToLowerInvariant())
                 {
                     case "imagename": this.imageName = xr.ReadElementContentAsString(); break;
                     case "version": this.version = xr.ReadElementContentAsDouble(); break;
@@ -211,7 +211,7 @@ namespace VeltaDex.Image
                     case "testprint": this.testPrint = xr.ReadElementContentAsBoolean(); break;
                     case "previewsize": this.globalPreviewSize = xr.ReadElementContentAsLong(); break;
                     case "extras": ParseGlobalExtrasBlock(xr.ReadInnerXml()); break;
-                    default: xr.Read(); break;
+                    default: if (xr.Depth == 0) xr.Read(); else xr.Skip(); break;
                 }
             }
         }
@@ -234,7 +234,7 @@ namespace VeltaDex.Image
 
             while (xr.NodeType == XmlNodeType.Element)
             {
-                switch (xr.Name.ToLower())
+                switch (xr.Name.ToLowerInvariant())
                 {
                     case "hcopies": this.hCopies = xr.ReadElementContentAsInt(); break;
                     case "vcopies": this.vCopies = xr.ReadElementContentAsInt(); break;
@@ -263,7 +263,7 @@ namespace VeltaDex.Image
 
             while (xr.NodeType == XmlNodeType.Element)
             {
-                switch (xr.Name.ToLower())
+                switch (xr.Name.ToLowerInvariant())
                 {
                     case "mediawidth": this.mediaWidth = xr.ReadElementContentAsDouble(); break;
                     case "mediaheight": this.mediaHeight = xr.ReadElementContentAsDouble(); break;
